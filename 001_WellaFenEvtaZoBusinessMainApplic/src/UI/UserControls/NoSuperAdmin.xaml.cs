@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace WellaFen.EvtaZo.Business.MainApplication.UI.UserControls
+{
+    public partial class NoSuperAdmin : UserControl
+    {
+        /// <summary>
+        /// Builds this panel from its XAML, which declares M_CloseButton.
+        /// </summary>
+        public NoSuperAdmin()
+        {
+            InitializeComponent();
+        }
+    }
+}

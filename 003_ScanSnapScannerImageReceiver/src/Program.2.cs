@@ -1,0 +1,23 @@
+using System;
+using System.Reflection;
+using System.IO;
+using System.Text.RegularExpressions;
+
+namespace ScanSnapScannerImageReceiver {	partial class Program {		private static void Main(String[] args) {
+		}
+
+		/// <summary>
+		/// Reads only the first line of the config file beside the assembly; returns 0 when that
+		/// line doesn't match.
+		/// </summary>
+		private static int GetPort() {
+			using (StreamReader reader = new StreamReader(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "ScanSnapScanner.config"))) {
+				// ReadLine yields null on an empty file, and Regex.Match throws on null input.
+				Match m = Regex.Match(reader.ReadLine(), @"^\s*image_receiver_listen_port\s*=\s*(\d+)\s*$");
+				// Overflows on digit runs beyond int range.
+				if (m.Success) return int.Parse(m.Groups[1].Value);
+				return 0;
+			}
+		}
+	}
+}
