@@ -1,9 +1,25 @@
 using System;
 using System.Reflection;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Text.RegularExpressions;
 
 namespace ScanSnapScannerImageReceiver {	partial class Program {		private static void Main(String[] args) {
+			try {
+				byte[] path = Encoding.UTF8.GetBytes(args[0]);
+				byte[] length = BitConverter.GetBytes(path.Length);
+				if (BitConverter.IsLittleEndian) Array.Reverse(length);
+				using (TcpClient client = new TcpClient()) {
+					client.Connect(IPAddress.Loopback, GetPort());
+					NetworkStream stream = client.GetStream();
+					stream.Write(length, 0, length.Length);
+					stream.Write(path, 0, path.Length);
+				}
+			} catch (Exception e) {
+				MessageBox(e.Message);
+			}
 		}
 
 		/// <summary>

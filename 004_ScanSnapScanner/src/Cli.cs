@@ -44,7 +44,7 @@ namespace ScanSnapScanner
                     adapterManager.Start();
                     try
                     {
-                        scanner.ScanAsync().Wait();
+                        scanner.ScanAsync().GetAwaiter().GetResult();
                     }
                     catch (CodecException ce)
                     {

@@ -63,7 +63,16 @@ namespace ScanSnapScanner
 
         void OnAccept(IAsyncResult ar)
         {
-            using (var client = socket.EndAccept(ar))
+            Socket accepted;
+            try
+            {
+                accepted = socket.EndAccept(ar);
+            }
+            catch (ObjectDisposedException)
+            {
+                return; // closed by Close()
+            }
+            using (var client = accepted)
             {
                 socket.BeginAccept(OnAccept, null);
 

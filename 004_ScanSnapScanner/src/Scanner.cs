@@ -17,6 +17,7 @@ namespace ScanSnapScanner
 
         ScannerWindowWatcher windowWatcher = new ScannerWindowWatcher();
         ScannerDirectoryWatcher scannerDirectoryWatcher = new ScannerDirectoryWatcher();
+        ScannedImageReceiverAdapter imageReceiverAdapter = new ScannedImageReceiverAdapter();
 
         ScannerStatus status = new ScannerStatus();
         DateTime resumeTime;
@@ -40,6 +41,9 @@ namespace ScanSnapScanner
             scannerDirectoryWatcher.ScannedImage += ScannerDirectoryWatcher_ScannedImage;
             scannerDirectoryWatcher.IniFileCreated += ScannerDirectoryWatcher_IniFileCreated;
             scannerDirectoryWatcher.Start();
+
+            imageReceiverAdapter.Received += OnImageReceiverReceived;
+            imageReceiverAdapter.Start();
 
             ThreadPool.QueueUserWorkItem(_ => { DeleteImageCache(); });
         }
@@ -272,6 +276,7 @@ namespace ScanSnapScanner
         public void Dispose()
         {
             this.windowWatcher.EndWatchingScanner();
+            this.imageReceiverAdapter.Close();
         }
     }
 }

@@ -29,6 +29,7 @@ namespace ScanSnapScanner
             this.fileCreateEventInfoQueue = new ConcurrentQueue<FileCreateEventInfo>();
 
             this.fileCreateEventInfoQueueHandleThread = new Thread(HandleEventLoop);
+            this.fileCreateEventInfoQueueHandleThread.IsBackground = true;
             this.fileCreateEventInfoQueueHandleThread.Start();
         }
 
@@ -65,7 +66,7 @@ namespace ScanSnapScanner
 
         public void Start()
         {
-            var watchPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"WellaFen ScanSnapScanner\ScannedImages");
+            var watchPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WellaFen ScanSnapScanner", "ScannedImages");
             if (!Directory.Exists(watchPath))
             {
                 Directory.CreateDirectory(watchPath);

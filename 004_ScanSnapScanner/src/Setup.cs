@@ -85,7 +85,7 @@ namespace ScanSnapScanner
             }
             if (extensionKey != null)
             {
-                if (extensionKey.GetSubKeyNames().Contains("WellaFen ScanSnapScanner"))
+                if (extensionKey.GetSubKeyNames().Contains("WellaFen ScanSnapScanner", StringComparer.OrdinalIgnoreCase))
                 {
                     extensionKey.DeleteSubKeyTree("WellaFen ScanSnapScanner");
                 }
@@ -102,7 +102,7 @@ namespace ScanSnapScanner
             }
             if (swKey != null)
             {
-                if (swKey.GetSubKeyNames().Contains("WellaFen ScanSnapScanner"))
+                if (swKey.GetSubKeyNames().Contains("WellaFen ScanSnapScanner", StringComparer.OrdinalIgnoreCase))
                 {
                     swKey.DeleteSubKeyTree("WellaFen ScanSnapScanner");
                 }

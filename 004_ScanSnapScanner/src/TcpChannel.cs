@@ -52,6 +52,10 @@ namespace ScanSnapScanner
             {
 
             }
+            catch (ObjectDisposedException)
+            {
+                // closed by Close()
+            }
             if (length == 0) {
                 // 出错，网络断开
                 if (Closed != null) {

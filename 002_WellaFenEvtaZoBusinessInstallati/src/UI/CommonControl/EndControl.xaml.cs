@@ -31,6 +31,12 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI.Comm
             InstallEventHandler.ExitFunction(ChBIsOpenOutlook.IsChecked == true);
         }
 
+        private void ChBIsOpenOutlook_Click(object sender, RoutedEventArgs e)
+        {
+            // Hands the box's state on, so closing the window with X keeps the user's choice.
+            InstallEventHandler.IsOpenOutlookFunction(ChBIsOpenOutlook.IsChecked == true);
+        }
+
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
             ChBIsOpenOutlook.Content = CultureResFetcher.GetUiString("KEY_INSTALL_AUTO_OPEN_OUTLOOK");

@@ -1,0 +1,12 @@
+namespace ScanSnapScanner
+{
+    public enum LogLevel
+    {
+        Trace,
+        Debug,
+        Info,
+        Warn,
+        Error,
+        Fatal
+    }
+}

@@ -1,0 +1,9 @@
+namespace ScanSnapScanner
+{
+    public enum ScannerStatus
+    {
+        Idle,
+        Scanning,
+        Error
+    }
+}
