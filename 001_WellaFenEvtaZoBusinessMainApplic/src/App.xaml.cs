@@ -473,6 +473,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication
 
             UpdateManager.Instance.CheckUpdateCompleted += Instance_CheckCompleted;
             UpdateManager.Instance.CheckUpdateError += Instance_CheckUpdateError;
+            UpdateManager.Instance.DownloadCompleted += Instance_DownloadCompleted;
 
             if (IsMandatory && IsTestMode)
             {

@@ -18,7 +18,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication
         Button maxButton;
        
         System.Windows.Point mousePoint = new System.Windows.Point();
-        readonly ResourceDictionary myWindowResouce = new ResourceDictionary();
+        readonly ResourceDictionary myWindowResouce = Application.Current.Resources;
         bool _showMax = true;
         public SetProxyWindow()
         {

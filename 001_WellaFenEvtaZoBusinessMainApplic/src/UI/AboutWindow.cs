@@ -22,7 +22,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
     /// </summary>
     public partial class AboutWindow : CommonWindow
     {
-        private readonly ResourceDictionary _myWindowResouce = new ResourceDictionary();
+        private readonly ResourceDictionary _myWindowResouce = Application.Current.Resources;
         private ControlTemplate _myTemplate = null;
         private TimeSpan _tempTime = TimeSpan.Zero;
         private const int WM_NCHITTEST = 0x84;

@@ -25,7 +25,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using Gma.QrCodeNet.Encoding;
 using WellaFen.EvtaZo.Business.MainApplication.Common;
-using WellaFen.EvtaZo.Business.MainApplication.Common.CsInteract;
 using WellaFen.EvtaZo.Business.MainApplication.Common.DB;
 using WellaFen.EvtaZo.Business.MainApplication.Common.DB.Connections;
 using WellaFen.EvtaZo.Business.MainApplication.Common.DB.DAO;
@@ -69,7 +68,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
 
         private readonly int agWidth = 12;
         private readonly int bThickness = 4;
-        private readonly ResourceDictionary myWindowResouce = new ResourceDictionary();
+        private readonly ResourceDictionary myWindowResouce = Application.Current.Resources;
 
         // 是否显示最大化最小化按钮
         private bool _showMax = true;
@@ -230,6 +229,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
             if (!ImageDistribution.Instance.IsFinished)
             {
                 XBackgroundUploadTip.Visibility = Visibility.Visible;
+                XBackgroundUploadTip.ApplyTemplate();
 
                 foreach (var sender in ImageDistribution.Instance.ImageSenders)
                 {
@@ -300,11 +300,6 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
         /// Most login names kept in the suggestion list.
         /// </summary>
         private const int MaxListCount = 10;
-
-        /// <summary>
-        /// Static because the static InitNetwork ping thread writes it.
-        /// </summary>
-        private static bool _hasNetworkError; 
 
         private readonly List<ImageTagVersion> _uploadingList = new List<ImageTagVersion>();
 
@@ -486,10 +481,9 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
                         var pReply = p.Send("scanner.example");
                         if (pReply != null && pReply.Status == IPStatus.Success)
                         {
-                            // Once set, the flag is never cleared in this loop, so every later
-                            // successful ping raises NetworkResumeConnected again.
-                            if (_hasNetworkError)
+                            if (GlobalCache.HasNetworkError)
                             {
+                                GlobalCache.HasNetworkError = false;
                                 MessageHubSuite.CurrentSuite.RaiseNotification(new NotificationMessage
                                 {
                                     CreateTime = DateTime.Now,
@@ -500,7 +494,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
                     }
                     catch(Exception e)
                     {
-                        _hasNetworkError = true;
+                        GlobalCache.HasNetworkError = true;
                         MessageHubSuite.CurrentSuite.RaiseNotification(new NotificationMessage
                         {
                             CreateTime = DateTime.Now,
@@ -814,11 +808,11 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
                         }
                         #endregion
                     }
-                    catch (Exception e)
+                    catch (Exception ex)
                     {
-                        Logger.WriteException("Login", e.ToString(), e);
+                        Logger.WriteException("Login", ex.ToString(), ex);
 
-                        var exception = e as WebErrorException;
+                        var exception = ex as WebErrorException;
                         // A WebErrorException without an error code means no answer from the
                         // service, so the network message is shown instead of the credentials
                         // message.

@@ -1,14 +1,9 @@
 using WellaFen.EvtaZo.Business.MainApplication.Common;
 using WellaFen.EvtaZo.Business.MainApplication.Common.DB.DAO;
 using WellaFen.EvtaZo.Business.MainApplication.Common.Entity;
-using WellaFen.EvtaZo.Business.MainApplication.Common.Environment;
-using WellaFen.EvtaZo.Business.MainApplication.Common.EventTrack;
-using WellaFen.EvtaZo.Business.MainApplication.Common.FileUtility;
 using WellaFen.EvtaZo.Business.MainApplication.Common.Hardware;
-using WellaFen.EvtaZo.Business.MainApplication.Common.Upload;
 using WellaFen.EvtaZo.Business.MainApplication.Manage;
 using WellaFen.EvtaZo.Business.MainApplication.Manage.Authority;
-using WellaFen.EvtaZo.Business.MainApplication.Manage.Cloud;
 using WellaFen.EvtaZo.Business.MainApplication.Manage.MessageHub;
 using WellaFen.EvtaZo.Business.MainApplication.Manage.ScannerCommunicate;
 using X.USB.Utils;
@@ -268,7 +263,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
 
         #endregion
 
-        private readonly ResourceDictionary myWindowResouce = new ResourceDictionary();
+        private readonly ResourceDictionary myWindowResouce = Application.Current.Resources;
         private ControlTemplate myTemplate;
         private const int WM_NCHITTEST = 0x0084;
         private const int agWidth = 12;

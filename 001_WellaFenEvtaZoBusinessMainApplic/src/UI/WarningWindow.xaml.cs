@@ -4,7 +4,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Interop;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
-using WellaFen.EvtaZo.Business.MainApplication.UpdateModules;
 using WellaFen.EvtaZo.Business.MainApplication.Manage.Authority;
 using WellaFen.EvtaZo.Business.MainApplication.Common;
 
@@ -40,7 +39,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
         /// </summary>
         public static MessageBoxResult Result { get; private set; }
 
-        private readonly ResourceDictionary myWindowResouce=new ResourceDictionary();
+        private readonly ResourceDictionary myWindowResouce=Application.Current.Resources;
         private ControlTemplate myTemplate;
 
         private bool _showMax=true;

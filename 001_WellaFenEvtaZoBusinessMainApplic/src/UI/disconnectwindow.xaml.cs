@@ -25,7 +25,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
 
         private Point mousePoint;
 
-        private readonly ResourceDictionary myWindowResouce = new ResourceDictionary();
+        private readonly ResourceDictionary myWindowResouce = Application.Current.Resources;
         private Button maxButton;
         /// <summary>
         /// Picks the text from three cases. Without cards it asks to finish and disconnect. With

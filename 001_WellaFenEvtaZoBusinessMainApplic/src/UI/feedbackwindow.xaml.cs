@@ -27,7 +27,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
 
         private String emailStr = @"([a-zA-Z0-9_\.\-])+\@(([a-zA-Z0-9\-])+\.)+([a-zA-Z0-9]{2,5})+";
 
-        private readonly ResourceDictionary myWindowResouce = new ResourceDictionary();
+        private readonly ResourceDictionary myWindowResouce = Application.Current.Resources;
         private Button maxButton;
 
         public FeedbackWindow()

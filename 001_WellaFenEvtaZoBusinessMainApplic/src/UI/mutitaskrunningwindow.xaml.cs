@@ -19,7 +19,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
 
         private Point mousePoint;
 
-        private readonly ResourceDictionary myWindowResouce = new ResourceDictionary();
+        private readonly ResourceDictionary myWindowResouce = Application.Current.Resources;
         private Button maxButton;
         /// <summary>
         /// Shown when another copy is already running. Every way out of this window ends the

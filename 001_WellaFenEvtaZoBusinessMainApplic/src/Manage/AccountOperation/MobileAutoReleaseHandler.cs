@@ -36,6 +36,11 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.AccountOperation
 
         static void timer_Tick(object sender, EventArgs e)
         {
+            // Releases the paired user once a whole interval has passed with no phone activity.
+            if (GlobalCache.CurrentMobileUser != null && DateTime.Now - lastMobileOperationTime >= timer.Interval)
+            {
+                MessageHubSuite.CurrentSuite.RaiseNotification(new NotificationMessage { NotificationType = NotificationTypes.MobileUserReleaseOccupy, Data = "AutoLogout" });
+            }
         }
     }
 }

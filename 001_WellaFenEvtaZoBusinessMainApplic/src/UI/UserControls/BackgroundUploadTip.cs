@@ -10,7 +10,6 @@ using System.Windows.Media.Animation;
 
 using WellaFen.EvtaZo.Business.MainApplication.UI.Entity;
 using WellaFen.EvtaZo.Business.MainApplication.UI;
-using WellaFen.EvtaZo.Business.MainApplication.UI.Assets.Fonts;
 using WellaFen.EvtaZo.Business.MainApplication.Common;
 using WellaFen.EvtaZo.Business.MainApplication.Common.Entity;
 using WellaFen.EvtaZo.Business.MainApplication.Manage.MessageHub;

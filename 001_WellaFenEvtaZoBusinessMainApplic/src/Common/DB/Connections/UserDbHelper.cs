@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.SQLite;
 using System.Linq;
 using WellaFen.EvtaZo.Business.MainApplication.Common.DB.DAO;
+using WellaFen.EvtaZo.Business.MainApplication.Common.Entity;
 
 namespace WellaFen.EvtaZo.Business.MainApplication.Common.DB.Connections
 {

@@ -266,10 +266,6 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.MessageHub.SocketProto
         {
             while (true)
             {
-                if (!GlobalCache.IsMobileConnected)
-                {
-                    return;
-                }
                 _sendMessageSyncEvent.WaitOne();
                 if (_needToStop)
                 {
@@ -390,7 +386,8 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.MessageHub.SocketProto
                                     }
                                     if (totalIndex == packageLength)
                                     {
-                                        break;
+                                        new SocketMessagePackage(packageBytes).SendNotification();
+                                        lengthRemination = 4;
                                     }
                                 }
                             }

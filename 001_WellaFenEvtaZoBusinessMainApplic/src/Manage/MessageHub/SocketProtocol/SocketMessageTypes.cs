@@ -1,5 +1,3 @@
-using WellaFen.EvtaZo.Business.MainApplication.Api.Common;
-
 namespace WellaFen.EvtaZo.Business.MainApplication.Manage.MessageHub.SocketProtocol
 {
     /// <summary>
