@@ -169,8 +169,8 @@ namespace WellaFen.EvtaZo.Business.MainApplication
             ProxyConfiguration proxyConfiguration = new SystemDbHelper().Get<ProxyConfiguration>("select * from ProxyConfiguration")[0];
             try
             {
-                // The cached copy always gets Id 0, and every write-back below saves this copy
-                // rather than the row read.
+                // The cached copy always gets Id 0. The write-backs below save the row as read, still
+                // encrypted, with only its type changed.
                 GlobalCache.ProxyConfiguration = new ProxyConfiguration()
                 {
                     Id = 0,
@@ -191,16 +191,16 @@ namespace WellaFen.EvtaZo.Business.MainApplication
                 {
                     if (string.IsNullOrEmpty(GlobalCache.ProxyConfiguration.HttpAddress) || GlobalCache.ProxyConfiguration.HttpPort == 0)
                     {
-                        GlobalCache.ProxyConfiguration.ProxyType = 0;
-                        new SystemDbHelper().AddOrUpdate(GlobalCache.ProxyConfiguration);
+                        GlobalCache.ProxyConfiguration.ProxyType = proxyConfiguration.ProxyType = 0;
+                        new SystemDbHelper().AddOrUpdate(proxyConfiguration);
                     }
                 }
                 if (GlobalCache.ProxyConfiguration.ProxyType == (int)ProxyType.Socks)
                 {
                     if (string.IsNullOrEmpty(GlobalCache.ProxyConfiguration.SocksAddress) || GlobalCache.ProxyConfiguration.SocksPort == 0)
                     {
-                        GlobalCache.ProxyConfiguration.ProxyType = 0;
-                        new SystemDbHelper().AddOrUpdate(GlobalCache.ProxyConfiguration);
+                        GlobalCache.ProxyConfiguration.ProxyType = proxyConfiguration.ProxyType = 0;
+                        new SystemDbHelper().AddOrUpdate(proxyConfiguration);
                     }
                 }
                 // The casts rely on ProxyType and ProxySettings.ProxyMode sharing numeric values.
@@ -234,8 +234,8 @@ namespace WellaFen.EvtaZo.Business.MainApplication
                 // Any failure in decryption or setup switches to IE mode and stores type 0.
                 Logger.WriteException(null, "ProxyIssue", ex);
                 WellaFen.Tianshu.ProxySettings.Mode = (ProxySettings.ProxyMode)(int)ProxyType.IE;
-                GlobalCache.ProxyConfiguration.ProxyType = 0;
-                new SystemDbHelper().AddOrUpdate(GlobalCache.ProxyConfiguration);
+                GlobalCache.ProxyConfiguration.ProxyType = proxyConfiguration.ProxyType = 0;
+                new SystemDbHelper().AddOrUpdate(proxyConfiguration);
             }
 
             MessageHubSuite.CreateNewSuite();

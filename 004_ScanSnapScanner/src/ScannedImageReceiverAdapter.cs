@@ -33,8 +33,8 @@ namespace ScanSnapScanner
         public void Start()
         {
             socket = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Stream, ProtocolType.Tcp);
-            socket.Bind(new IPEndPoint(IPAddress.Parse("127.0.0.1"), GetPort()));
             socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            socket.Bind(new IPEndPoint(IPAddress.Parse("127.0.0.1"), GetPort()));
             socket.Listen(5);
             socket.BeginAccept(OnAccept, null);
         }

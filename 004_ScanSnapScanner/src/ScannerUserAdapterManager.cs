@@ -57,7 +57,7 @@ namespace ScanSnapScanner
         {
             this.isRunning = false;
             listener.Stop();
-            foreach (var ci in channels)
+            foreach (var ci in new List<ChannelInfo>(channels)) // a closed channel leaves the list
             {
                 ci.Channel.Close();
             }

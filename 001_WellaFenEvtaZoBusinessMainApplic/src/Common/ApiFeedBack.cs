@@ -37,7 +37,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Common
                 const string product = @"http://d2100.sync-service.example/sync/upload_feedback";
                 const string sandbox = @"http://d2100.sync-service.example/sync/upload_feedback_test";
                 const string para = @"?id={0}&email={1}&content={2}&title={3}&product={4}&version={5}&platform={6}&userfeedback=1";
-                return (WellaFen.Tianshu.WebService.ApiBase.IsPre||WellaFen.Tianshu.WebService.ApiBase.IsSandbox ? sandbox : product) + string.Format(para, _id, _email, _content, _title, _product, _version, _platform);
+                return (WellaFen.Tianshu.WebService.ApiBase.IsPre||WellaFen.Tianshu.WebService.ApiBase.IsSandbox ? sandbox : product) + string.Format(para, Array.ConvertAll(new[] { _id, _email, _content, _title, _product, _version, _platform }, v => Uri.EscapeDataString(v ?? string.Empty)));
             }
         }
         protected override void HandleOkResponse(HttpWebResponse response)

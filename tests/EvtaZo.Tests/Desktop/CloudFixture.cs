@@ -14,7 +14,7 @@ namespace EvtaZo.Tests.Desktop
 {
     /// <summary>
     /// Starts the cloud stand-in (HTTP 127.0.0.1:18080, message hub 127.0.0.1:18081) with a fresh data folder,
-    /// points the app's message hub at it, and creates the app's databases as App does at start.
+    /// points the app's message hub at it, and creates the app's databases anew as App does at start.
     /// </summary>
     public class CloudFixture : IDisposable
     {
@@ -34,13 +34,27 @@ namespace EvtaZo.Tests.Desktop
             };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             server = Process.Start(start);
-            server.StandardOutput.ReadLine(); // its start line, once it listens
+            try
+            {
+                Assert.StartsWith("CloudStandIn:", server.StandardOutput.ReadLine()); // its start line, once it listens
 
-            SocketCommunicationWrapper.ServiceIp = "127.0.0.1";
-            SocketCommunicationWrapper.ServicePort = 18081;
-            new SystemDbHelper().InitDb();
-            UserDbHelper.CurrentUserID = "CCBSIMAGE";
-            new UserDbHelper().InitDb();
+                // the app's local data starts empty, as on a new machine
+                var appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EvtaZoConnectorforScanners");
+                if (Directory.Exists(appData))
+                {
+                    Directory.Delete(appData, true);
+                }
+                SocketCommunicationWrapper.ServiceIp = "127.0.0.1";
+                SocketCommunicationWrapper.ServicePort = 18081;
+                new SystemDbHelper().InitDb();
+                UserDbHelper.CurrentUserID = "CCBSIMAGE";
+                new UserDbHelper().InitDb();
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         /// <summary>POSTs to the stand-in's admin calls; returns its JSON answer.</summary>
@@ -76,7 +90,10 @@ namespace EvtaZo.Tests.Desktop
 
         public void Dispose()
         {
-            server.Kill();
+            if (!server.HasExited)
+            {
+                server.Kill();
+            }
             server.WaitForExit();
         }
     }

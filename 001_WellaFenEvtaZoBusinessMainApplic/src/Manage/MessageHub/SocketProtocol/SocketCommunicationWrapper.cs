@@ -349,7 +349,8 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.MessageHub.SocketProto
                             var receiveCount = _socketConnection.Receive(receiveBytes);
                             if (receiveCount == 0)
                             {
-                                break;
+                                // The hub closed the connection: handled as an error, so the reconnect reports PcInitInfo again.
+                                throw new SocketException((int)SocketError.ConnectionReset);
                             }
                             for (var index = 0; index < receiveCount; index++)
                             {
