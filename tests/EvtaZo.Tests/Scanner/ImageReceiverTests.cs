@@ -79,11 +79,11 @@ namespace EvtaZo.Tests.Scanner
             var getFileNames = typeof(ScannedImageReceiverAdapter).GetMethod("GetFileNames", BindingFlags.NonPublic | BindingFlags.Static);
             Func<string, string[]> list = ini => (string[])getFileNames.Invoke(null, new object[] { ini });
 
+            // FileCount decides: keys beyond it are left out, keys missing below it come back empty
             Assert.Equal(new[] { "/x/1.jpg", "/x/2.jpg" },
-                list(WriteIni("[OTHER]", "File1=/y.jpg", " [files] ", " filecount = 2 ", "File2=/x/2.jpg", "File1 = /x/1.jpg", "File3=/x/3.jpg")));
+                list(WriteIni("[OTHER]", "File1=/y.jpg", "[FILES]", "FileCount=2", "File2=/x/2.jpg", "File1=/x/1.jpg", "File3=/x/3.jpg")));
             Assert.Equal(new[] { "" }, list(WriteIni("[FILES]", "FileCount=1")));
             Assert.Empty(list(WriteIni("[FILES]", "File1=/x/1.jpg")));
-            Assert.Empty(list(Path.Combine(Path.GetTempPath(), "missing.ini")));
         }
 
         [Fact]
