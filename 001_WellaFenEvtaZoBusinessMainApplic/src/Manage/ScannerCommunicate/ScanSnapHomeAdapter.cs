@@ -7,6 +7,7 @@ using System.Threading;
 using System.Xml;
 using WellaFen.EvtaZo.Business.MainApplication.Common;
 using WellaFen.EvtaZo.Business.MainApplication.Manage.MessageHub;
+using WellaFen.EvtaZo.Business.MainApplication.Manage.MessageHub.SocketProtocol;
 
 namespace WellaFen.EvtaZo.Business.MainApplication.Manage.ScannerCommunicate
 {
@@ -111,7 +112,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.ScannerCommunicate
         {
             var head = ReadBytes(stream, 4);
             if (head == null) return null;
-            var length = head[0] << 24 | head[1] << 16 | head[2] << 8 | head[3];
+            var length = SocketProtocolUtil.GetIntFromByteArray(head, 0);
             if (length < 0) throw new IOException("Bad message length: " + length);
             return ReadBytes(stream, length);
         }
