@@ -117,12 +117,12 @@ namespace WellaFen.C4U
 
         private Product Fetch()
         {
-            string text;
+            FeedAnswer answer;
             try
             {
                 using (var response = WebRequest.Create(Feed("check")).GetResponse())
-                using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
-                    text = reader.ReadToEnd();
+                using (var stream = response.GetResponseStream())
+                    answer = (FeedAnswer)new DataContractJsonSerializer(typeof(FeedAnswer)).ReadObject(stream);
             }
             catch (WebException e)
             {
@@ -130,11 +130,7 @@ namespace WellaFen.C4U
                 if (r != null && r.StatusCode == HttpStatusCode.NotFound) return null;
                 throw;
             }
-            using (var m = new MemoryStream(Encoding.UTF8.GetBytes(text)))
-            {
-                var answer = (FeedAnswer)new DataContractJsonSerializer(typeof(FeedAnswer)).ReadObject(m);
-                return new Product { Version = new Version(answer.Version), IsMandatory = answer.IsMandatory, Size = answer.Size, Notes = answer.Notes ?? new List<Note>() };
-            }
+            return new Product { Version = new Version(answer.Version), IsMandatory = answer.IsMandatory, Size = answer.Size, Notes = answer.Notes ?? new List<Note>() };
         }
 
         [DataContract]
