@@ -24,16 +24,8 @@ namespace EvtaZo.Tests.Desktop
 
         public CloudFixture()
         {
-            var onMono = Type.GetType("Mono.Runtime") != null;
-            var exe = Path.Combine(ScannerHost.BinDir, "CloudStandIn.exe");
-            var args = "--http-port 18080 --hub-port 18081 --data \"" + DataDir + "\"";
-            var start = new ProcessStartInfo(onMono ? "mono" : exe, (onMono ? "\"" + exe + "\" " : "") + args)
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            };
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            server = Process.Start(start);
+            server = ScannerHost.Start("CloudStandIn.exe", "--http-port 18080 --hub-port 18081 --data \"" + DataDir + "\"");
+            server.BeginErrorReadLine(); // drained, so its error lines never fill the pipe
             try
             {
                 Assert.StartsWith("CloudStandIn:", server.StandardOutput.ReadLine()); // its start line, once it listens

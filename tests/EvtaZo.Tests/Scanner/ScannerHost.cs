@@ -17,8 +17,8 @@ namespace EvtaZo.Tests.Scanner
             get { return Run("ScanSnapHome.exe", "feed").Trim(); }
         }
 
-        /// <summary>Runs a program of the test folder under Mono (or directly on Windows); returns its stdout, stderr after it.</summary>
-        public static string Run(string exe, string args, string stdin = null, int expectedExit = 0)
+        /// <summary>Starts a program of the test folder under Mono (or directly on Windows), its output redirected.</summary>
+        public static Process Start(string exe, string args)
         {
             var onMono = Type.GetType("Mono.Runtime") != null;
             var start = new ProcessStartInfo(onMono ? "mono" : Path.Combine(BinDir, exe),
@@ -31,7 +31,13 @@ namespace EvtaZo.Tests.Scanner
                 WorkingDirectory = BinDir
             };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            using (var process = Process.Start(start))
+            return Process.Start(start);
+        }
+
+        /// <summary>Runs a program of the test folder; returns its stdout, stderr after it.</summary>
+        public static string Run(string exe, string args, string stdin = null, int expectedExit = 0)
+        {
+            using (var process = Start(exe, args))
             {
                 if (stdin != null) process.StandardInput.Write(stdin);
                 process.StandardInput.Close();
