@@ -54,7 +54,7 @@ namespace ScanSnapScanner
             }
             catch (ObjectDisposedException)
             {
-                // closed by Close()
+                // 已被Close()关闭
             }
             if (length == 0) {
                 // 出错，网络断开

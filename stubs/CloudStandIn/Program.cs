@@ -4,25 +4,23 @@
 // a test's own call sets an account paid) and the message hub the app's socket connects to.
 // Start (after `dotnet build stubs/CloudStandIn/CloudStandIn.csproj`, from the repository root):
 //   MONO_IOMAP=all mono bin/CloudStandIn/CloudStandIn.exe [--http-port 18080] [--hub-port 18081] [--data DIR]
-//        [--hub-iv IV] [--hub-pc-key KEY] [--hub-phone-key KEY]
-// Ports: HTTP on 127.0.0.1:18080; message hub (TCP) on 127.0.0.1:18081; the app is pointed at it by setting SocketCommunicationWrapper.ServiceIp/ServicePort.
+// Ports: HTTP on 127.0.0.1:18080; message hub (TCP) on 127.0.0.1:18081 (the app finds it by the name msg.scanner.example on port 443).
 // State: DIR (default <temp>/CloudStandIn): state.json (accounts, tokens, releases, events),
 //   images/<uid>/<vcfid>_front.jpg|_back.jpg, files/<uid>/<folder>/<file>, feedback/, logs/, setups/.
-// HTTP on 127.0.0.1 or localhost (arguments in the query and/or a form body; a POST needs a Content-Length,
+// HTTP on 127.0.0.1 (arguments in the query and/or a form body; a POST needs a Content-Length,
 //   e.g. curl -d ''; answers JSON; errors are an HTTP error status with {"error_code","message"}):
 //   Tianshu: POST <any prefix>/<call>, the call being the last path segment (see Tianshu()).
 //   C4U:     GET /c4u/check?product=&sandbox=0|1, GET /c4u/setup?product=&sandbox=0|1
 //   Serials: GET .../Pfu_Scanner_SerialNumber.xml -> <root/> (no serial)
 //   Admin:   POST /admin/account?email=&mobile=&password=&name=&corp=0|1&expired=0|1&tags=a,b -> {"Uid"}
 //            POST /billing/paid?user=<uid|email|mobile>&cards=N (default 100), POST /billing/unpaid?user=
-//            POST /phone/occupy?scannerId=<id> (or qr=<QR text>)&user=  -> {"Token","Uid"}; POST /phone/release?scannerId=&user=
+//            POST /phone/occupy?scannerId=<id>&user=  -> {"Token","Uid"}; POST /phone/release?scannerId=&user=
 //            POST /admin/publish?product=&version=&mandatory=0|1&sandbox=0|1&note=<default>&note.<lang>=  body: the setup
 //            GET /admin/state -> the whole state, with every event (launch, statistic, upload, feedback, log, hub, ...)
 // Message hub frames (as the app's SocketProtocol has them): 4-byte big-endian total length,
 //   4-byte version (2: encrypted), 8 zero bytes, then AES-128-CBC/PKCS7 JSON. Frames from the PC are
 //   decrypted with the key the app encrypts with, frames to the PC encrypted with the key it decrypts
-//   with (both as the app's source has them); the IV is --hub-iv or CLOUDSTANDIN_HUB_IV (16 characters, or 32 hex
-//   digits), default the app's GlobalCache.TianShuAESInitRgbIV as its source has it.
+//   with (both as the app's source has them); the IV is the app's GlobalCache.TianShuAESInitRgbIV as its source has it.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -70,7 +68,7 @@ namespace CloudStandIn
         public List<Dictionary<string, string>> Events = new List<Dictionary<string, string>>();
     }
 
-    /// <summary>Error codes as WellaFen.Tianshu.WebService.ErrorCode has them.</summary>
+    /// <summary>Error codes of the service's answers; the app reads AccountExpired and ExceedPCScannerLimit (WellaFen.Tianshu.WebService.ErrorCode).</summary>
     enum Code { Unknown = 1, InvalidParameter = 2, UserNotFound = 3, WrongPassword = 4, InvalidToken = 5, AccountExpired = 6, ExceedPCScannerLimit = 7, NotFound = 8 }
 
     class ApiError : Exception
@@ -96,7 +94,6 @@ namespace CloudStandIn
 
         static void Main(string[] args)
         {
-            var iv = Environment.GetEnvironmentVariable("CLOUDSTANDIN_HUB_IV");
             for (var i = 0; i + 1 < args.Length; i += 2)
             {
                 switch (args[i])
@@ -104,14 +101,9 @@ namespace CloudStandIn
                     case "--http-port": _httpPort = int.Parse(args[i + 1]); break;
                     case "--hub-port": _hubPort = int.Parse(args[i + 1]); break;
                     case "--data": _data = args[i + 1]; break;
-                    case "--hub-iv": iv = args[i + 1]; break;
-                    case "--hub-pc-key": _pcKey = args[i + 1]; break;
-                    case "--hub-phone-key": _phoneKey = args[i + 1]; break;
                     default: Console.Error.WriteLine("unknown option " + args[i]); Environment.Exit(2); break;
                 }
             }
-            if (!string.IsNullOrEmpty(iv))
-                _hubIv = iv.Length == 32 ? Enumerable.Range(0, 16).Select(k => Convert.ToByte(iv.Substring(2 * k, 2), 16)).ToArray() : Encoding.UTF8.GetBytes(iv);
             _data = Path.GetFullPath(_data ?? Path.Combine(Path.GetTempPath(), "CloudStandIn"));
             Directory.CreateDirectory(_data);
             var statePath = Path.Combine(_data, "state.json");
@@ -122,7 +114,6 @@ namespace CloudStandIn
             new Thread(() => { while (true) { var c = hub.AcceptTcpClient(); new Thread(() => HubClient(c)) { IsBackground = true }.Start(); } }) { IsBackground = true }.Start();
             var http = new HttpListener();
             http.Prefixes.Add(Base);
-            http.Prefixes.Add("http://localhost:" + _httpPort + "/");
             http.Start();
             Console.WriteLine("CloudStandIn: HTTP {0} message hub 127.0.0.1:{1} data {2}", Base, _hubPort, _data);
             while (true)
@@ -422,7 +413,7 @@ namespace CloudStandIn
         static object Phone(string name, NameValueCollection a)
         {
             var account = Find(a["user"]);
-            var scanner = a["scannerId"] ?? (a["qr"] ?? "").TrimEnd('/').Split('/').Last();
+            var scanner = a["scannerId"];
             if (name == "occupy")
             {
                 var token = Issue(account);

@@ -12,11 +12,10 @@ using System.Windows.Shapes;
 
 namespace Microsoft.Expression.Shapes
 {
-    /// <summary>How ArcThickness is measured: in pixels, or as a fraction (0 to 1) of the radius.</summary>
+    /// <summary>How ArcThickness is measured: in pixels.</summary>
     public enum UnitType
     {
-        Pixel,
-        Percent
+        Pixel
     }
 
     /// <summary>
@@ -88,8 +87,7 @@ namespace Microsoft.Expression.Shapes
                 var width = RenderSize.Width;
                 var height = RenderSize.Height;
                 var outer = Math.Min(width, height) / 2;
-                var thickness = ArcThicknessUnit == UnitType.Pixel ? ArcThickness : ArcThickness * outer;
-                var inner = Math.Max(0, outer - thickness);
+                var inner = Math.Max(0, outer - ArcThickness);
                 var center = new Point(width / 2, height / 2);
                 var sweep = EndAngle - StartAngle;
                 if (outer <= 0 || sweep == 0)

@@ -1,12 +1,16 @@
 // Stand-in for ScanSnap Home (the host program) with its scanner (the device), for running the
 // scanner helper (004) and the image receiver (003) on a machine without them.
 //   ScanSnapHome install     registers the host as the helper expects it: PFU\ScanSnap Software\ScanSnap Home
-//                            (Version, Path, Connected, ScannerId), and the PFU\ScanSnap Extension key
+//                            (Version, Path, Connected, ScannerId), and the PFU\ScanSnap Extension key; closes its
+//                            windows and connects
 //   ScanSnapHome uninstall   removes the host's key
-//   ScanSnapHome connect | disconnect   plugs the scanner in or out
+//   ScanSnapHome connect | disconnect   plugs the scanner in or out; connect closes the error dialog and, as
+//                            ScanSnap Manager does for the app, writes the scanner's serial (its ScannerId) as
+//                            SerialNo= into EvtaZoConnectorforScanners\Scanner.ini under LocalApplicationData
 //   ScanSnapHome scan        scans the .jpg files in the paper feed (printed by "ScanSnapHome feed"): shows its
 //                            scanning window, writes the images and an ini file ([FILES] FileCount, File1..FileN),
-//                            then runs each registered extension exe with the ini path
+//                            then runs each registered extension exe with the ini path; with the scanner
+//                            unplugged it shows its error dialog instead and exits with an error
 // The windows it shows are lines "class<TAB>title" in $TMPDIR/ScanSnapHome.windows, read by the
 // Windows API stand-in (stubs/Win32).
 using System;
@@ -24,6 +28,8 @@ namespace ScanSnapHomeStandIn
         const string PfuKey = @"SOFTWARE\Wow6432Node\PFU";
         const string HomeKey = PfuKey + @"\ScanSnap Software\ScanSnap Home";
         const string ScanningWindow = "ScanSnap Manager GetImgClass\tScanSnap Home - Scanning";
+        const string ErrorDialog = "#32770\tScanSnap Home";
+        const string ScannerId = "ScanSnap Home Stand-in Scanner";
 
         static readonly string DataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ScanSnapHome");
         static readonly string FeedDir = Path.Combine(DataDir, "PaperFeed");
@@ -38,12 +44,12 @@ namespace ScanSnapHomeStandIn
                     {
                         home.SetValue("Version", "2.0.0.0");
                         home.SetValue("Path", Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
-                        home.SetValue("Connected", 1, RegistryValueKind.DWord);
-                        home.SetValue("ScannerId", "ScanSnap Home Stand-in Scanner");
+                        home.SetValue("ScannerId", ScannerId);
                     }
                     Registry.LocalMachine.CreateSubKey(PfuKey + @"\ScanSnap Extension").Close();
                     Directory.CreateDirectory(FeedDir);
-                    return 0;
+                    File.Delete(WindowsFile); // the host starts anew, with no window open
+                    return SetConnected(true);
                 case "uninstall":
                     Registry.LocalMachine.DeleteSubKeyTree(HomeKey, false);
                     return 0;
@@ -71,8 +77,18 @@ namespace ScanSnapHomeStandIn
                     return 2;
                 }
                 home.SetValue("Connected", connected ? 1 : 0, RegistryValueKind.DWord);
-                return 0;
             }
+            if (connected)
+            {
+                if (File.Exists(WindowsFile))
+                {
+                    File.WriteAllLines(WindowsFile, File.ReadAllLines(WindowsFile).Where(l => l != ErrorDialog));
+                }
+                var appDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EvtaZoConnectorforScanners");
+                Directory.CreateDirectory(appDir);
+                File.WriteAllText(Path.Combine(appDir, "Scanner.ini"), "SerialNo=" + ScannerId + "\n");
+            }
+            return 0;
         }
 
         static int Scan()
@@ -81,6 +97,7 @@ namespace ScanSnapHomeStandIn
             {
                 if (home == null || !1.Equals(home.GetValue("Connected")))
                 {
+                    File.AppendAllText(WindowsFile, ErrorDialog + "\n");
                     Console.Error.WriteLine("The scanner is not connected.");
                     return 3;
                 }

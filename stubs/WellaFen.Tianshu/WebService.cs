@@ -217,30 +217,19 @@ namespace WellaFen.Tianshu.WebService
 
     public enum ErrorCode
     {
-        Unknown = 1,
-        InvalidParameter = 2,
-        UserNotFound = 3,
-        WrongPassword = 4,
-        InvalidToken = 5,
         AccountExpired = 6,
         ExceedPCScannerLimit = 7,
-        NotFound = 8,
     }
 
     public enum LoginType { EMail = 0, PhoneNumber = 1 }
 
-    public enum ParamType { PhoneNumber, Email, Password }
+    public enum ParamType { PhoneNumber }
 
     /// <summary>Checks a value's form; throws ArgumentException when it is not valid.</summary>
     public static class ParamValidater
     {
         public static void Validate(ParamType type, string value)
         {
-            switch (type)
-            {
-                case ParamType.Email: ValidateEmail(value); return;
-                case ParamType.Password: ValidatePassword(value); return;
-            }
             Check(value, @"^\+?[0-9]{6,15}$", "phone number");
         }
 

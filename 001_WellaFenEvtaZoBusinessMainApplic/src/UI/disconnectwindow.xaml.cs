@@ -131,8 +131,9 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
         }
 
         /// <summary>
-        /// This is the only path that raises MobileUserReleaseOccupy. Cancel and the caption close
-        /// button just close, so they leave the pairing intact.
+        /// This is the only path of this dialog that raises MobileUserReleaseOccupy; the auto-release
+        /// timer raises it too. Cancel and the caption close button just close, so they leave the
+        /// pairing intact.
         /// </summary>
         private void M_CloseButton_OnClick(object sender, RoutedEventArgs e)
         {

@@ -34,7 +34,7 @@ namespace EvtaZo.Tests.Desktop
         {
             this.cloud = cloud;
             ScannerHost.Run("ScanSnapHome.exe", "install");
-            new Setup().Run();
+            ScannerHost.Run("ScanSnapScanner.exe", "setup");
             scanner = new ScanSnapScanner.Scanner();
             manager = new ScannerUserAdapterManager(scanner);
             manager.Start();
@@ -62,7 +62,7 @@ namespace EvtaZo.Tests.Desktop
             GlobalCache.ScanMode = ScanMode.TwoSide;
             GlobalCache.FrontLanguage = "ja-jp";
             GlobalCache.SelectedTag = "7";
-            var feed = ScannerHost.FeedDir;
+            var feed = ScannerHost.EmptyFeed();
             var pages = new[] { Card(Path.Combine(feed, "1.jpg"), 640), Card(Path.Combine(feed, "2.jpg"), 320) };
 
             ScannerHost.Run("ScanSnapHome.exe", "scan");

@@ -22,7 +22,7 @@ namespace EvtaZo.Tests.Desktop
         }
 
         [Fact]
-        public void PendingCard_ResumedAfterRestart_UploadedInItsLanguageAndCounted()
+        public void PendingCard_ResumedAfterRestart_UploadedAndCounted()
         {
             var user = ScanIntakeTests.Paired(cloud);
             var card = Pending(user, "ko-kr");
@@ -30,9 +30,7 @@ namespace EvtaZo.Tests.Desktop
             ImageDistribution.Instance.UploadOldImage();
 
             Assert.Equal(1, Stored(card).Upload);
-            var state = cloud.WaitForState("\"uid\":\"" + user.Id + "\",\"vcf_id\"");
-            var upload = state.Substring(state.IndexOf("\"uid\":\"" + user.Id + "\",\"vcf_id\"")).Split('}')[0];
-            Assert.Contains("\"language\":\"ko-kr\"", upload);
+            cloud.WaitForState("\"uid\":\"" + user.Id + "\",\"vcf_id\"");
             Assert.Equal(1, new UserDbHelper().Get<MobileUserSession>("SELECT * FROM mobileusersession WHERE id='" + card.SessionId + "'").Single().ImageCount);
         }
 

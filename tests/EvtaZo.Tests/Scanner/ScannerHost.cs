@@ -12,9 +12,12 @@ namespace EvtaZo.Tests.Scanner
     {
         public static readonly string BinDir = AppDomain.CurrentDomain.BaseDirectory;
 
-        public static string FeedDir
+        /// <summary>The stand-in's paper feed, emptied of what an earlier or failed run left in it.</summary>
+        public static string EmptyFeed()
         {
-            get { return Run("ScanSnapHome.exe", "feed").Trim(); }
+            var feed = Run("ScanSnapHome.exe", "feed").Trim();
+            foreach (var paper in Directory.GetFiles(feed)) File.Delete(paper);
+            return feed;
         }
 
         /// <summary>Starts a program of the test folder under Mono (or directly on Windows), its output redirected.</summary>

@@ -18,7 +18,7 @@ namespace EvtaZo.Tests.Scanner
         public ScannerFixture()
         {
             ScannerHost.Run("ScanSnapHome.exe", "install");
-            new Setup().Run();
+            ScannerHost.Run("ScanSnapScanner.exe", "setup");
             Scanner = new ScanSnapScanner.Scanner();
             Manager = new ScannerUserAdapterManager(Scanner);
             Manager.Start();
@@ -47,7 +47,7 @@ namespace EvtaZo.Tests.Scanner
         [Fact]
         public void Setup_RegistersWithHost_CleanupRemoves()
         {
-            new Setup().Run();
+            ScannerHost.Run("ScanSnapScanner.exe", "setup");
             using (var extension = Registry.LocalMachine.OpenSubKey(Pfu + @"\ScanSnap Extension\WellaFen ScanSnapScanner"))
             using (var version = Registry.LocalMachine.OpenSubKey(Pfu + @"\ScanSnap Software\WellaFen ScanSnapScanner"))
             {
@@ -55,18 +55,20 @@ namespace EvtaZo.Tests.Scanner
                 Assert.Equal("0.1.0", version.GetValue("Version"));
             }
 
-            new Setup().Cleanup();
+            ScannerHost.Run("ScanSnapScanner.exe", "cleanup");
             Assert.Null(Registry.LocalMachine.OpenSubKey(Pfu + @"\ScanSnap Extension\WellaFen ScanSnapScanner"));
             Assert.Null(Registry.LocalMachine.OpenSubKey(Pfu + @"\ScanSnap Software\WellaFen ScanSnapScanner"));
-            new Setup().Run();
+            ScannerHost.Run("ScanSnapScanner.exe", "setup");
         }
 
         [Fact]
         public void StartScan_HostScansFeed_ClientGetsCachedCopies()
         {
-            var feed = ScannerHost.FeedDir;
+            var feed = ScannerHost.EmptyFeed();
             ScannerHost.WriteCard(feed, "card1-front.jpg");
             ScannerHost.WriteCard(feed, "card1-back.jpg");
+            var scanned = Path.Combine(Path.GetDirectoryName(feed), "Scanned");
+            var earlierScans = Directory.Exists(scanned) ? Directory.GetDirectories(scanned) : new string[0];
 
             ScannerHost.Send(stream, "start scan");
 
@@ -79,9 +81,25 @@ namespace EvtaZo.Tests.Scanner
             Assert.All(files, f => Assert.True(File.Exists(f)));
             Assert.Equal("scan end", ScannerHost.Receive(stream).SelectSingleNode("/message/type").InnerText);
             Assert.Empty(Directory.GetFiles(feed));
-            // the host's own image files are deleted once cached
-            var scanned = Path.Combine(Path.GetDirectoryName(feed), "Scanned");
-            Assert.Empty(Directory.GetFiles(scanned, "*.jpg", SearchOption.AllDirectories));
+            // the host's own image files of this scan are deleted once cached
+            Assert.Empty(Directory.GetFiles(Directory.GetDirectories(scanned).Except(earlierScans).Single(), "*.jpg"));
+        }
+
+        [Fact]
+        public void StartScan_ScannerUnplugged_ClientGetsErrorThenResumeAndEndOnConnect()
+        {
+            ScannerHost.Run("ScanSnapHome.exe", "disconnect");
+            try
+            {
+                ScannerHost.Send(stream, "start scan");
+                Assert.Equal("scan error", ScannerHost.Receive(stream).SelectSingleNode("/message/type").InnerText);
+            }
+            finally
+            {
+                ScannerHost.Run("ScanSnapHome.exe", "connect");
+            }
+            Assert.Equal("scan error resume", ScannerHost.Receive(stream).SelectSingleNode("/message/type").InnerText);
+            Assert.Equal("scan end", ScannerHost.Receive(stream).SelectSingleNode("/message/type").InnerText);
         }
 
         [Fact]

@@ -36,7 +36,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.AccountOperation
 
         static void timer_Tick(object sender, EventArgs e)
         {
-            // Releases the paired user once a whole interval has passed with no phone activity.
+            //整个间隔内手机端没有动作时自动释放
             if (GlobalCache.CurrentMobileUser != null && DateTime.Now - lastMobileOperationTime >= timer.Interval)
             {
                 MessageHubSuite.CurrentSuite.RaiseNotification(new NotificationMessage { NotificationType = NotificationTypes.MobileUserReleaseOccupy, Data = "AutoLogout" });

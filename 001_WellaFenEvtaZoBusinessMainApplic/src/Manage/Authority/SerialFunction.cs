@@ -67,7 +67,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.Authority
                 try
                 {
                     XmlDocument doc = new XmlDocument();
-                    using (XmlReader reader = XmlReader.Create(System.Configuration.ConfigurationManager.AppSettings["SerialListUrl"] ?? @"https://s.serial-service.example/EvtaZoConnectorForScanners/PfuScannerSerialNumber/Pfu_Scanner_SerialNumber.xml", new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit }))
+                    using (XmlReader reader = XmlReader.Create(@"https://s.serial-service.example/EvtaZoConnectorForScanners/PfuScannerSerialNumber/Pfu_Scanner_SerialNumber.xml", new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit }))
                     {
                         doc.Load(reader);
                     }

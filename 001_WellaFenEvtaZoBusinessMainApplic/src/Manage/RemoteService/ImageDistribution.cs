@@ -43,7 +43,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.RemoteService
         public void UploadOldImage()
         {
             // Every stored row is loaded unfiltered and re-queued through AddNewImage.
-            List<ImageTagVersion> images = new UserDbHelper().Get<ImageTagVersion>(@"SELECT id, frontimagepath, backimagepath, createdtime, upload, mobileuserid, scanmode, tagid, sessionid, frontlanguage FROM imagetagversion");
+            List<ImageTagVersion> images = new UserDbHelper().Get<ImageTagVersion>(@"SELECT id, frontimagepath, backimagepath, createdtime, upload, mobileuserid, scanmode, tagid, sessionid FROM imagetagversion");
             Logger.WriteInfo(GetType().Name, "Send UnUploadImages Count:" + images.Count);
             foreach (ImageTagVersion item in images)
             {

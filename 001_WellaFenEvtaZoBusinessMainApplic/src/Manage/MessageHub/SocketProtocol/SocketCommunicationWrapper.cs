@@ -349,7 +349,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.MessageHub.SocketProto
                             var receiveCount = _socketConnection.Receive(receiveBytes);
                             if (receiveCount == 0)
                             {
-                                // The hub closed the connection: handled as an error, so the reconnect reports PcInitInfo again.
+                                //服务端关闭连接，按错误处理，重连后重新发送PcInitInfo
                                 throw new SocketException((int)SocketError.ConnectionReset);
                             }
                             for (var index = 0; index < receiveCount; index++)
