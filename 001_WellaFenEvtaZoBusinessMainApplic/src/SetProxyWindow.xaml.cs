@@ -253,13 +253,14 @@ namespace WellaFen.EvtaZo.Business.MainApplication
             // The mode is stored as the enum's integer value in text form.
             SystemConfigurationCache.SetValue("ScanMode", ((int)GlobalCache.ScanMode).ToString());
 
-            DesktopMainWindow.Instance.SetDistinguishUi();
+            if (DesktopMainWindow.Instance != null)
+                DesktopMainWindow.Instance.SetDistinguishUi();
         }
 
         private void M_ConfirmButton_Click(object sender, RoutedEventArgs e)
         {
             // While scanning, nothing is saved, not even the scan mode.
-            if (DesktopMainWindow.Instance.CurrentStatus == StatusEnum.Scanning)
+            if (DesktopMainWindow.Instance != null && DesktopMainWindow.Instance.CurrentStatus == StatusEnum.Scanning)
             {
                 WarningWindow warning = new WarningWindow(SerialState.CannotSetWhileScanning);
                 warning.ShowDialog();

@@ -347,6 +347,9 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
             var qrCodeImage = QrCodeGenerator.GetQrCodeBitmapImage(GlobalCache.CurrentQrcodeId);
             MQrCodeImage.Source = qrCodeImage;
             MQrCodeImageJustForPrint.Source = qrCodeImage;
+            MProductImage.Source = CultureInfo.CurrentUICulture.Name.ToLower().Contains("zh-cn") ? new BitmapImage(
+                new Uri("pack://application:,,,/EvtaZo Connector for Scanners;component/UI/Assets/Images/about_icon_cn.png")) : new BitmapImage(
+                new Uri("pack://application:,,,/EvtaZo Connector for Scanners;component/UI/Assets/Images/about_icon_en.png"));
             Instance = this;
 
             // clickCount returns to zero every 2 s.
@@ -572,6 +575,10 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
             M_MobilePage.Visibility = Visibility.Visible;
             GlobalCache.IsMobileConnected = true;
             SystemConfigurationCache.SetValue("IsAccountLogin", "0");
+            MessageHubSuite.CurrentSuite.SendSocketAsync(new SocketMessagePackage(new PcInitInfo
+                {
+                    ScannerId = GlobalCache.CurrentScannerId
+                }));
         }
         #endregion
 
@@ -1785,6 +1792,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
                 if (sender != null && !sender.IsFinished)
                 {
                     XBackgroundUploadTip.Visibility = Visibility.Visible;
+                    XBackgroundUploadTip.ApplyTemplate();
                     XBackgroundUploadTip.BackgroundList.Add(
                         new BackgroundUploadEntity
                         {
@@ -1869,7 +1877,6 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
             M_UserRegionPage.Visibility = Visibility.Visible;
             M_ScanningRootPage.Visibility = Visibility.Visible;
 
-            M_WaitMobileScanningPage.Visibility = Visibility.Visible;
             M_WaitScanningPage.Visibility = Visibility.Visible;
             M_PressScanGifControl.Visibility = M_WaitScanningPage.Visibility;
             M_FinishingPage.Visibility = Visibility.Collapsed;                     
@@ -1926,6 +1933,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
             {
                 _uploadingList.AddRange(sender.GetUnfinishedList());
 
+                XBackgroundUploadTip.ApplyTemplate();
                 var entity =
                     XBackgroundUploadTip.BackgroundList.FirstOrDefault(
                         e => e.Account == GlobalCache.CurrentMobileUser.Email);
@@ -2244,6 +2252,11 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
 
         private void MProductImage_OnMouseDown(object sender, MouseButtonEventArgs e)
         {
+            clickCount++;
+            if (clickCount == 5)
+            {
+                Manage.AccountOperation.ReportBugHandler.SendReportBug();
+            }
         }
 
         private void clickCountTimer_Tick(object sender, EventArgs e)

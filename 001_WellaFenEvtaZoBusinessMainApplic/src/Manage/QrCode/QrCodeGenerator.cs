@@ -164,6 +164,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.QrCode
                 , @"EvtaZoScannerQrCode.png"));
 
             e.Graphics.DrawImage(img, new System.Drawing.Point(0, 0));
+            img.Dispose();
         }
         public static BitmapImage GetQrCodeBitmapImage(string qrCodeString)
         {
