@@ -159,6 +159,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
             XIconImage.Source = CultureInfo.CurrentUICulture.Name.ToLower().Contains("zh-cn") ? new BitmapImage(
                 new Uri("pack://application:,,,/EvtaZo Connector for Scanners;component/UI/Assets/Images/about_icon_cn.png")) : new BitmapImage(
                 new Uri("pack://application:,,,/EvtaZo Connector for Scanners;component/UI/Assets/Images/about_icon_en.png"));
+            XCopyRightTextBlock.Text = String.Format("{0}  {1} {2}", CultureResource.Copyright, CultureResource.About_Version, GlobalCache.AssemblyVersion);
 
             // Restores the buttons from the update state that is already in progress, so reopening
             // the window during a check or download shows that state instead of a fresh Check
