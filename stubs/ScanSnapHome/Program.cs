@@ -80,15 +80,25 @@ namespace ScanSnapHomeStandIn
             }
             if (connected)
             {
-                if (File.Exists(WindowsFile))
-                {
-                    File.WriteAllLines(WindowsFile, File.ReadAllLines(WindowsFile).Where(l => l != ErrorDialog));
-                }
+                CloseWindow(ErrorDialog);
                 var appDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EvtaZoConnectorforScanners");
                 Directory.CreateDirectory(appDir);
                 File.WriteAllText(Path.Combine(appDir, "Scanner.ini"), "SerialNo=" + ScannerId + "\n");
             }
             return 0;
+        }
+
+        static void ShowWindow(string window)
+        {
+            File.AppendAllText(WindowsFile, window + "\n");
+        }
+
+        static void CloseWindow(string window)
+        {
+            if (File.Exists(WindowsFile))
+            {
+                File.WriteAllLines(WindowsFile, File.ReadAllLines(WindowsFile).Where(l => l != window));
+            }
         }
 
         static int Scan()
@@ -97,7 +107,7 @@ namespace ScanSnapHomeStandIn
             {
                 if (home == null || !1.Equals(home.GetValue("Connected")))
                 {
-                    File.AppendAllText(WindowsFile, ErrorDialog + "\n");
+                    ShowWindow(ErrorDialog);
                     Console.Error.WriteLine("The scanner is not connected.");
                     return 3;
                 }
@@ -112,7 +122,7 @@ namespace ScanSnapHomeStandIn
 
             var outDir = Path.Combine(DataDir, "Scanned", DateTime.Now.ToString("yyyyMMdd-HHmmss-fff"));
             Directory.CreateDirectory(outDir);
-            File.AppendAllText(WindowsFile, ScanningWindow + "\n");
+            ShowWindow(ScanningWindow);
             string[] images;
             try
             {
@@ -126,7 +136,7 @@ namespace ScanSnapHomeStandIn
             }
             finally
             {
-                File.WriteAllLines(WindowsFile, File.ReadAllLines(WindowsFile).Where(l => l != ScanningWindow));
+                CloseWindow(ScanningWindow);
             }
 
             var ini = Path.Combine(outDir, "ScanFiles.ini");
