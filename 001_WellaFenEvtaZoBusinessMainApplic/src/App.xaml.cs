@@ -48,7 +48,8 @@ namespace WellaFen.EvtaZo.Business.MainApplication
 
         /// <summary>
         /// Field order and types must mirror the native structure that GlobalMemoryStatus fills
-        /// through ref; reordering them changes the values read back.
+        /// through ref; reordering them changes the values read back. The sizes are SIZE_T, as wide
+        /// as a pointer.
         /// </summary>
         public struct MEMORYSTATUS1
         {
@@ -63,27 +64,27 @@ namespace WellaFen.EvtaZo.Business.MainApplication
             /// <summary>
             /// 总物理内存
             /// </summary>
-            internal uint dwTotalPhys;
+            internal UIntPtr dwTotalPhys;
             /// <summary>
             /// 可用物理内存
             /// </summary>
-            internal uint dwAvailPhys;
+            internal UIntPtr dwAvailPhys;
             /// <summary>
             /// 可共享内存总大小
             /// </summary>
-            internal uint dwTotalPageFile;
+            internal UIntPtr dwTotalPageFile;
             /// <summary>
             /// 可共享内存可用大小
             /// </summary>
-            internal uint dwAvailPageFile;
+            internal UIntPtr dwAvailPageFile;
             /// <summary>
             /// 总虚拟内存
             /// </summary>
-            internal uint dwTotalVirtual;
+            internal UIntPtr dwTotalVirtual;
             /// <summary>
             /// 可用虚拟内存
             /// </summary>
-            internal uint dwAvailVirtual;
+            internal UIntPtr dwAvailVirtual;
         }
 
         private void Application_Startup(object sender, StartupEventArgs e)
@@ -116,7 +117,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication
             MEMORYSTATUS1 memoryStatus = new MEMORYSTATUS1();
             GlobalMemoryStatus(ref memoryStatus);
             // dwAvailPhys is in bytes and is converted to MB the same way.
-            var ssss = ((memoryStatus.dwAvailPhys / 1024) / 1024);
+            var ssss = ((memoryStatus.dwAvailPhys.ToUInt64() / 1024) / 1024);
             Logger.WriteInfo("System", "Available Memory: " + ssss + " MB");
             Logger.WriteInfo("System", "total Memory: " + mb + " MB");
             
@@ -544,7 +545,9 @@ namespace WellaFen.EvtaZo.Business.MainApplication
                 // File.Delete ignores a missing file. Removing the old archive first keeps
                 // File.Copy from failing on an existing target.
                 File.Delete(archivedLogFilePath);
-                File.Copy(Logger.LogFilePath, archivedLogFilePath);
+                // Read with write sharing: the logger keeps the file open for writing.
+                using (var source = new FileStream(Logger.LogFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                using (var target = File.Create(archivedLogFilePath)) source.CopyTo(target);
 
                 string archivedLogFilePath_Zip = archivedLogFilePath.Replace(".bak", ".zip");
 

@@ -421,7 +421,7 @@ namespace CloudStandIn
                 {
                     { "type", 206 }, { "uid_mobile", int.Parse(account.Uid) }, { "user_name", account.Name ?? "" },
                     { "account", account.Email ?? account.Mobile }, { "token", token },
-                    { "sync_api", Base + (account.Corp ? "corpsync" : "sync") }, { "product", account.Corp ? "EvtaZo_Business" : "EvtaZo" },
+                    { "sync_api", Base + (account.Corp ? "corpsync/" : "sync") }, { "product", account.Corp ? "EvtaZo_Business" : "EvtaZo" },
                 });
                 Event("occupy", "scanner_id", scanner, "uid", account.Uid, "token", token);
                 return new D { { "Token", token }, { "Uid", account.Uid } };

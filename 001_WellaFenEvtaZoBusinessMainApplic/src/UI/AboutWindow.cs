@@ -296,7 +296,13 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
 
         private void XSupportButton_OnClick(object sender, RoutedEventArgs e)
         {
-            Process.Start("mailto://support@vendor.example");
+            try
+            {
+                Process.Start("mailto:support@vendor.example");
+            }
+            catch
+            {
+            }
         }
 
         private void XUpdateButton_OnClick(object sender, RoutedEventArgs e)

@@ -469,7 +469,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
                                              ? "Set SandBox Environment"
                                              : "Set Api Environment, Ip:{0},Port:{1}", SocketCommunicationWrapper.ServiceIp,
                                          SocketCommunicationWrapper.ServicePort));
-                });
+                }) {IsBackground = true};
             t.Start();
 
             // Ping loop every 3 s. Only an exception from Send marks the network as down. A reply
@@ -1046,6 +1046,12 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
                     }
 
                 }
+                else if (_loginError != LoginError.CcbExpire)
+                {
+                    // Any other failure, e.g. a reply without an API list, is shown as a failed
+                    // sign-in, as LoginToPerson does.
+                    _loginError = LoginError.UserNameOrPasswordWrong;
+                }
                 return null;
             }
         }
@@ -1327,9 +1333,8 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
 
             loginUser.Id = uid;
             loginUser.UserName = username;
-            // The password is always stored encrypted with the user name as key. RememberPassword
-            // only decides whether LostFocus fills it back in.
-            loginUser.Password = DataEncryptUtility.EncryptStringToString(password, username);
+            // The password is stored encrypted with the user name as key only when RememberPassword
+            // is set; LostFocus then fills it back in.
             loginUser.LastLoginTime = DateTime.Now;
             loginUser.NeedShow = true;
 
@@ -1337,6 +1342,8 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
                 {
                     loginUser.RememberPassword = M_RememberPasswordBox.IsChecked.HasValue &&
                                                  M_RememberPasswordBox.IsChecked.Value;
+                    loginUser.Password = loginUser.RememberPassword
+                        ? DataEncryptUtility.EncryptStringToString(password, username) : string.Empty;
                     // LoginType 0 means corporate and 1 means personal. The username LostFocus
                     // handler reads it back the same way.
                     loginUser.LoginType =

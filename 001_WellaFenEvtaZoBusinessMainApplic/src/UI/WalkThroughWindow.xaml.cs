@@ -74,8 +74,6 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
             catch (Exception ex)
             {
                 WellaFen.EvtaZo.Business.MainApplication.Common.Logger.WriteException(null, "Open Link: http://short.example/16Px0j", ex);
-                // Rethrown after logging, so the failure still reaches the caller.
-                throw;
             }
         }
 

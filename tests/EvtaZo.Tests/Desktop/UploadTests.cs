@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using WellaFen.EvtaZo.Business.MainApplication.Common;
 using WellaFen.EvtaZo.Business.MainApplication.Common.DB.Connections;
@@ -32,6 +33,16 @@ namespace EvtaZo.Tests.Desktop
             Assert.Equal(1, Stored(card).Upload);
             cloud.WaitForState("\"uid\":\"" + user.Id + "\",\"vcf_id\"");
             Assert.Equal(1, new UserDbHelper().Get<MobileUserSession>("SELECT * FROM mobileusersession WHERE id='" + card.SessionId + "'").Single().ImageCount);
+
+            // A card that can't be decrypted stays pending without holding up the ones behind it; a front-only card is sent.
+            var broken = Pending(user, "ko-kr");
+            File.WriteAllBytes(broken.FrontImagePath, new byte[16]);
+            var frontOnly = Pending(user, "ko-kr", false);
+            var next = Pending(user, "ko-kr");
+            foreach (var c in new[] { broken, frontOnly, next }) ImageDistribution.Instance.AddNewImage(c);
+            Assert.Equal(1, Stored(next).Upload);
+            Assert.Equal(3, Regex.Matches(cloud.State(), "\"uid\":\"" + user.Id + "\",\"vcf_id\"").Count);
+            Assert.Equal(0, Stored(broken, 0).Upload);
         }
 
         [Fact]
@@ -42,23 +53,29 @@ namespace EvtaZo.Tests.Desktop
             new UserDbHelper().ExecuteSql("UPDATE mobileuser SET token='expired' WHERE id='" + expired.Id + "'");
             var user = ScanIntakeTests.Paired(cloud);
             var retried = Pending(user, "en-us");
+            var orphan = Pending(user, "en-us");
+            orphan.SessionId = "missing"; // no session row: retried, not fatal
             var syncApi = GlobalCache.CurrentMobileUserSession.SyncApi;
             new UserDbHelper().ExecuteSql("UPDATE mobileusersession SET syncapi='" + CloudFixture.Http + "sync/unserved' WHERE id='" + retried.SessionId + "'");
 
             ImageDistribution.Instance.AddNewImage(dropped);
             ImageDistribution.Instance.AddNewImage(retried);
+            ImageDistribution.Instance.AddNewImage(orphan);
 
             Assert.Equal(1, Stored(dropped).Upload);
             Thread.Sleep(1000);
             Assert.Equal(0, Stored(retried, 0).Upload);
             new UserDbHelper().ExecuteSql("UPDATE mobileusersession SET syncapi='" + syncApi + "' WHERE id='" + retried.SessionId + "'");
             Assert.Equal(1, Stored(retried).Upload);
+            Thread.Sleep(1000);
+            orphan.SessionId = retried.SessionId;
+            Assert.Equal(1, Stored(orphan).Upload);
             Assert.Contains("\"uid\":\"" + user.Id + "\",\"vcf_id\"", cloud.State());
             Assert.DoesNotContain("\"uid\":\"" + expired.Id + "\",\"vcf_id\"", cloud.State());
         }
 
         /// <summary>A scanned card as ScanTaskHandler stores it for the paired user: encrypted images and a pending row.</summary>
-        static ImageTagVersion Pending(MobileUser user, string language)
+        static ImageTagVersion Pending(MobileUser user, string language, bool back = true)
         {
             var id = Guid.NewGuid().ToString("N");
             var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EvtaZoConnectorforScanners", "Images");
@@ -72,7 +89,7 @@ namespace EvtaZo.Tests.Desktop
             };
             var card = new ImageTagVersion
             {
-                Id = id, FrontImagePath = side("f"), FrontThumbnail = new byte[1], BackImagePath = side("b"), BackThumbnail = new byte[1],
+                Id = id, FrontImagePath = side("f"), FrontThumbnail = new byte[1], BackImagePath = back ? side("b") : "", BackThumbnail = new byte[1],
                 CreatedTime = DateTime.Now, MobileUserId = user.Id, SessionId = GlobalCache.CurrentMobileUserSession.Id, ScanMode = "1", TagId = "", FrontLanguage = language
             };
             new UserDbHelper().AddOrUpdate(card);

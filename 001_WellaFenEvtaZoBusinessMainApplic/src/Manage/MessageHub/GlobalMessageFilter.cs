@@ -71,18 +71,16 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.MessageHub
                     // and read by uploads.
                     GlobalCache.CurrentMobileUser.Token = newToken;
                     new UserDbHelper().AddOrUpdate(GlobalCache.CurrentMobileUser);
-                    // A SyncApi ending in "/" is kept as is. Otherwise the product path is
-                    // appended: "api" becomes "api/batchupload_scanner_file" for EvtaZo_Business,
-                    // else "api/upload_proscons_file".
+                    // The product path is appended after one "/": "api" or "api/" becomes
+                    // "api/batchupload_scanner_file" for EvtaZo_Business, else "api/upload_proscons_file".
                     GlobalCache.CurrentMobileUserSession = new MobileUserSession
                     {
                         Id = Guid.NewGuid().ToString(),
                         MobileUserId = GlobalCache.CurrentMobileUser.Id,
                         ImageCount = 0,
                         LogInTime = DateTime.Now,
-                        SyncApi = umi.SyncApi.EndsWith("/")
-                            ? umi.SyncApi
-                            : umi.SyncApi + "/" + (GlobalCache.CurrentMobileUser.Product == "EvtaZo_Business" ? "batchupload_scanner_file" : "upload_proscons_file")
+                        SyncApi = (umi.SyncApi.EndsWith("/") ? umi.SyncApi : umi.SyncApi + "/")
+                            + (GlobalCache.CurrentMobileUser.Product == "EvtaZo_Business" ? "batchupload_scanner_file" : "upload_proscons_file")
                     };
                     // Stored before the server setup below, so a setup failure still leaves the
                     // session row uploads read.

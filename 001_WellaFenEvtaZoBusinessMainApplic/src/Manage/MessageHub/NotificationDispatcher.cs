@@ -111,9 +111,10 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.MessageHub
                         notificationMessage = notificationList[0];
                         notificationList.RemoveAt(0);
                     }
-                    if (NotificationArrived != null)
+                    var notificationArrived = NotificationArrived;
+                    if (notificationArrived != null)
                     {
-                        NotificationArrived(notificationMessage);
+                        notificationArrived(notificationMessage);
                     }
                 }
             }

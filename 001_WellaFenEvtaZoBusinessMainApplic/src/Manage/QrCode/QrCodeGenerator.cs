@@ -63,9 +63,9 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.QrCode
                 }
 
                 // Output size comes from the QR control's rendered size, at the display's DPI so
-                // the saved image keeps the on-screen pixel scale.
-                var bmp = new RenderTargetBitmap((int)currentQrCodeImageControl.ActualWidth,
-                    (int)currentQrCodeImageControl.ActualHeight,
+                // the saved image keeps the on-screen pixel scale: 300 units at 144 DPI are 450 pixels.
+                var bmp = new RenderTargetBitmap((int)(currentQrCodeImageControl.ActualWidth * DeviceHelper.PixelsPerInch(Orientation.Horizontal) / 96),
+                    (int)(currentQrCodeImageControl.ActualHeight * DeviceHelper.PixelsPerInch(Orientation.Vertical) / 96),
                     DeviceHelper.PixelsPerInch(Orientation.Horizontal),
                     DeviceHelper.PixelsPerInch(Orientation.Vertical),
                     PixelFormats.Pbgra32);

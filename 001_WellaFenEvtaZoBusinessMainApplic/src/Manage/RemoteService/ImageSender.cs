@@ -88,8 +88,8 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.RemoteService
                     //1. read and resize image from cache folder
                     byte[] frontImageBytes, backImageBytes, imageBytes;
                     // A missing file can never be sent, so the item is marked done and counted.
-                    // Otherwise First would keep picking it.
-                    if (!File.Exists(sendImage.FrontImagePath) || !File.Exists(sendImage.BackImagePath))
+                    // Otherwise First would keep picking it. An empty back path is a front-only card.
+                    if (!File.Exists(sendImage.FrontImagePath) || (!string.IsNullOrEmpty(sendImage.BackImagePath) && !File.Exists(sendImage.BackImagePath)))
                     {
                         Logger.WriteInfo(null,
                                 @"Send Image No FrontImagePath/BackImagePath" + sendImage.FrontImagePath + "&" +
@@ -116,12 +116,15 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.RemoteService
                         var backImageStream = string.IsNullOrEmpty(sendImage.BackImagePath) ? null : DataEncryptUtility.DecryptBytes(File.ReadAllBytes(sendImage.BackImagePath), sendImage.Id);
 
                         frontImageBytes = GetResizedImageBytes(frontImageStream);
-                        backImageBytes = GetResizedImageBytes(backImageStream);
+                        backImageBytes = backImageStream == null ? null : GetResizedImageBytes(backImageStream);
                     }
                     catch (Exception e)
                     {
                         Logger.WriteException(@"ImageAsyncSender", e.ToString(), e);
-                        // The item keeps Upload != 1, so the next pass picks this same item again.
+                        // Counted as done for this run so the items behind it go on; its row stays
+                        // pending, so the next start tries it again.
+                        sendImage.Upload = 1;
+                        UploadedCount++;
                         continue;
                     }
 
@@ -153,7 +156,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.RemoteService
                     //3. send image to server, maybe the token was expired, so if exception occurs, 
                     Logger.WriteInfo(null, string.Format("Send Image Start:{0}", sendImage.Id));
                     var sendImageRetryCount = 0;
-                    // Retries until success or a 406. Other web errors back off 2, 4, 6, 8
+                    // Retries until success or a 406. Other errors back off 2, 4, 6, 8
                     // seconds. The fifth failure flags the error, notifies if this is the current
                     // user, and restarts the delay at 2 seconds, so retrying never stops.
                     while (true)
@@ -178,10 +181,10 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.RemoteService
                             apiScannerStatistics.Send();
                             vcfId = apiScannerStatistics.VcfId;
                         }
-                        catch (WebErrorException e)
+                        catch (Exception e)
                         {
                             //if the token was expired 
-                            if (e.StatusCode == HttpStatusCode.NotAcceptable) {
+                            if (e is WebErrorException && ((WebErrorException)e).StatusCode == HttpStatusCode.NotAcceptable) {
                                 Logger.WriteException("ImageAsyncSender", "Upload Image 406", e);
                                 // A 406 ends retrying, and the image is still marked uploaded and
                                 // counted below.

@@ -4,7 +4,7 @@ using System.Windows.Data;
 namespace WellaFen.EvtaZo.Business.MainApplication.UI.Converters
 {
     /// <summary>
-    /// Maps true to Visible and false to Collapsed. A value that is not a bool throws on the cast.
+    /// Maps true to Collapsed and false to Visible. A value that is not a bool throws on the cast.
     /// </summary>
     [ValueConversion(typeof (Boolean), typeof (Visibility))]
     public class BooleanToUnVisibilityConverter : System.Windows.Data.IValueConverter
@@ -13,7 +13,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI.Converters
 
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            return (bool) value ? Visibility.Visible : Visibility.Collapsed;
+            return (bool) value ? Visibility.Collapsed : Visibility.Visible;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)

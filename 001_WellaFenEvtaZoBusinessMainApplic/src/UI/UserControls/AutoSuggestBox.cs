@@ -258,6 +258,8 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI.UserControls
         {
             collection.CollectionChanged += (sender, args) =>
             {
+                // Before the template is applied only the flag that OnApplyTemplate reads is kept.
+                if (_dropDownPath == null) { _needShowDropdownButton = collection.Count > 0; return; }
                 _dropDownPath.Visibility = (collection.Count > 0) ? Visibility.Visible : Visibility.Collapsed;
                 if (_suggestionsPopup.IsOpen && collection.Count == 0)
                 {
@@ -290,7 +292,9 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI.UserControls
             {
                 for (int i = 0; i < _suggestionsList.Items.Count; i++)
                 {
-                    var button = _suggestionsList.ItemContainerGenerator.ContainerFromIndex(i).GetVisualChild<Button>();
+                    // A row scrolled out of view has no container, and so no button to tag.
+                    var button = _suggestionsList.ItemContainerGenerator.ContainerFromIndex(i)?.GetVisualChild<Button>();
+                    if (button == null) continue;
                     button.Tag = i;
                     button.Click -= button_Click;
                     button.Click += button_Click;
