@@ -43,7 +43,8 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction
             this.Engine.StringVariables["UNINSTALLER_PATH"] = string.Format("{0}\\Package Cache\\{1}\\Setup.exe", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), this.Engine.StringVariables["WixBundleProviderKey"]);
 
             // An embedded uninstall shows no UI. Detect, plan and apply are chained through
-            // events, and Quit is called from ApplyComplete rather than at the end of Run.
+            // events, and Quit is called with the engine's status from PlanComplete (failed plan)
+            // or ApplyComplete rather than at the end of Run.
             if ((this.Command.Action == LaunchAction.Uninstall) && (this.Command.Display == Display.Embedded))
             {
                 this.Engine.CloseSplashScreen();
@@ -69,12 +70,20 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction
 
         private void Bootstrapper_PlanComplete(object sender, PlanCompleteEventArgs e)
         {
-            this.Engine.Apply(IntPtr.Zero);
+            // A negative status is a failed plan. Nothing is applied and the failure is passed on.
+            if (e.Status >= 0)
+            {
+                this.Engine.Apply(IntPtr.Zero);
+            }
+            else
+            {
+                this.Engine.Quit(e.Status);
+            }
         }
 
         private void Bootstrapper_ApplyComplete(object sender, ApplyCompleteEventArgs e)
         {
-            this.Engine.Quit(0);
+            this.Engine.Quit(e.Status);
         }
     }
 }

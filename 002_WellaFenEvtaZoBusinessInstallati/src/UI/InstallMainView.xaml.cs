@@ -112,6 +112,13 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI
         {
             // Set before marshaling, so a close request arriving meanwhile exits without asking.
             _isProcessFinish = true;
+            // A failed apply that raised no Error event, such as a cancelled elevation, is
+            // recorded with its status, so it is not taken for success.
+            if (!_ErrorHelp.IsError && e.Status < 0)
+            {
+                _ErrorHelp.IsError = true;
+                _ErrorHelp.ErrorCode = e.Status;
+            }
             Dispatcher.Invoke(
               (Action)(() =>
                {
@@ -122,7 +129,8 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI
                        box.CloseAndSetResultToCancel();
                    }
 
-                   // Any error recorded by Bootstrapper_Error wins over the success page.
+                   // Any error recorded by Bootstrapper_Error or a failed apply status wins over the
+                   // success page.
                    if (_ErrorHelp.IsError)
                    {
                        if (ErrorView == null)
@@ -158,6 +166,8 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI
                            EndView.ChBIsOpenOutlook.IsChecked = false;
                            EndView.ChBIsOpenOutlook.Visibility = System.Windows.Visibility.Collapsed;
                            EndView.MtxtSuccess.Text = CultureResFetcher.GetUiString("KEY_UNINSTALL_SUCCESS");
+                           // Per-user data is removed only once the uninstall has succeeded.
+                           DeleteFiles();
                        }
                    }
                }
@@ -236,10 +246,6 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI
                     xgdFrame.Children.Clear();
                     xgdFrame.Children.Add(UnInstallView);
                 }));
-
-                // Runs as soon as the uninstall page is shown, before the user starts the
-                // uninstall.
-                DeleteFiles();
             }
         }
 
@@ -419,7 +425,14 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI
             }
             foreach (System.Diagnostics.Process p in _Process)
             {
-                p.Kill();
+                try
+                {
+                    p.Kill();
+                }
+                catch (Exception)
+                {
+                    // A process that has already exited or cannot be ended is skipped.
+                }
             }
             // Process.Kill returns before the process has exited, so this pause gives the
             // processes time to end.
@@ -435,6 +448,9 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI
                 return true;
             }
             bool is_ConfirmBeforeExit = true;
+            // A release left from an earlier answer that no callback took is dropped, so the
+            // next Progress callback waits for this answer.
+            autoEvent.Reset();
             // Set before the dialog opens, so a Progress callback arriving during the dialog
             // blocks.
             _isSuspend = true;
@@ -452,7 +468,7 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI
                 is_ConfirmBeforeExit = false;
             }
             // Released on either answer. An AutoResetEvent stays signaled when no callback is
-            // waiting, so the next WaitOne returns at once.
+            // waiting, so the next WaitOne returns at once; the next confirmation resets it.
             autoEvent.Set();
             return is_ConfirmBeforeExit;
         }

@@ -20,10 +20,12 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI
             this.Title = CultureResFetcher.GetUiString("KEY_COMMON_PRODUCT_NAME");
             string privacyFilePath = CultureResFetcher.GetUiString("KEY_INSTALL_PRIVACY_FILE_PATH");
             // GetManifestResourceStream returns null when no resource has this name.
-            Stream stream = typeof(Privacy).Assembly.GetManifestResourceStream(
-                string.Format("WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI.Resources.Strings.{0}", privacyFilePath));
-            TextRange rt = new TextRange(rtb.Document.ContentStart, rtb.Document.ContentEnd);
-            rt.Load(stream,DataFormats.Rtf);
+            using (Stream stream = typeof(Privacy).Assembly.GetManifestResourceStream(
+                string.Format("WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI.Resources.Strings.{0}", privacyFilePath)))
+            {
+                TextRange rt = new TextRange(rtb.Document.ContentStart, rtb.Document.ContentEnd);
+                rt.Load(stream,DataFormats.Rtf);
+            }
         }
     }
 }

@@ -57,20 +57,19 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI.Comm
 
         private void EventHandler_ProcessEvent(double obj)
         {
-            // Values below the current count are ignored, so the bar never moves backward.
-            // Fractions are truncated in count but shown as-is, e.g. 42.7 sets count 42 and the
-            // bar 42.7.
-            if (obj < count)
-            {
-                return;
-            }
-
-            count = (int)obj;
-
-            // Progress events may come from a non-UI thread, so the bar is updated through the
-            // Dispatcher.
+            // Progress events may come from a non-UI thread, so count and the bar are updated
+            // through the Dispatcher, on the thread where the timer also changes them.
             Dispatcher.Invoke(new Action(() =>
                 {
+                    // Values below the current count are ignored, so the bar never moves backward.
+                    // Fractions are truncated in count but shown as-is, e.g. 42.7 sets count 42 and
+                    // the bar 42.7.
+                    if (obj < count)
+                    {
+                        return;
+                    }
+
+                    count = (int)obj;
                     ProgBar.Value = obj;
                 }
                 ));
