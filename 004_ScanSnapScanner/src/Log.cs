@@ -10,7 +10,7 @@ namespace ScanSnapScanner
 
         public override string ToString()
         {
-            return string.Format("{0,-20}{1,-5}: {2}", Time.ToString("yyyyMMdd-hhmmss.fff"), Level, Message);
+            return string.Format("{0,-20}{1,-5}: {2}", Time.ToString("yyyyMMdd-HHmmss.fff"), Level, Message);
         }
     }
 }

@@ -98,9 +98,9 @@ namespace ScanSnapScanner
 
                 var tplLenBytes = new byte[tplLen];
                 readLen = 0;
-                for (int i = 0; i < 3 && readLen < tplLen; i++) // 尝试最多读取3次
+                for (int n = -1; n != 0 && readLen < tplLen; readLen += n) // 读到完整消息或对方关闭为止
                 {
-                    readLen += client.Receive(tplLenBytes, readLen, tplLen - readLen, SocketFlags.None);
+                    n = client.Receive(tplLenBytes, readLen, tplLen - readLen, SocketFlags.None);
                 }
                 if (readLen < tplLen)
                 {

@@ -85,7 +85,7 @@ namespace ScanSnapScanner
         }
 
 
-        string CacheImage(string oriImgFile) // return cache image file full path
+        string CacheImage(string oriImgFile) // return cache image file full path, or oriImgFile if it could not be copied
         {
             if (!Directory.Exists(this.imageCacheDir))
             {
@@ -102,6 +102,7 @@ namespace ScanSnapScanner
             catch (Exception ex)
             {
                 new Logger().Trace(ex.ToString());
+                return oriImgFile;
             }
 
             return cacheImgFilePath;
@@ -167,7 +168,7 @@ namespace ScanSnapScanner
                 cachedImages.Add(CacheImage(file));
             }
 
-            foreach (var file in imageFiles)
+            foreach (var file in imageFiles.Except(cachedImages)) // an image that could not be cached is kept
             {
                 try
                 {

@@ -45,7 +45,7 @@ namespace ScanSnapScanner
             sb.Append("<message><type>scanned images</type><imgFileList>");
             foreach (var f in imgFiles)
             {
-                sb.Append("<imgfile>" + f + "</imgfile>");
+                sb.Append("<imgfile>" + System.Security.SecurityElement.Escape(f) + "</imgfile>");
             }
             sb.Append("</imgFileList></message>");
             channel.Send(new UTF8Encoding().GetBytes(sb.ToString()));
@@ -78,8 +78,16 @@ namespace ScanSnapScanner
 
             var xml = new XmlDocument();
             xml.XmlResolver = null;
-            xml.LoadXml(xmlStr);
-            var type = xml.SelectSingleNode("/message/type").InnerText;
+            try
+            {
+                xml.LoadXml(xmlStr);
+            }
+            catch (XmlException)
+            {
+                return;
+            }
+            var typeNode = xml.SelectSingleNode("/message/type");
+            var type = typeNode == null ? null : typeNode.InnerText;
             if (type == "echo")
             {
                 Console.WriteLine("ScanSnapScanner");

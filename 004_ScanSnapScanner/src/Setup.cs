@@ -47,6 +47,9 @@ namespace ScanSnapScanner
                 subKey.SetValue("", exePath);
                 subKey.SetValue("Config", generalSettingFile);
                 subKey.SetValue("Path", folder);
+                subKey.Close();
+                scanSnapExtensionKey.Close();
+                scanSnapSoftWareKey.Close();
             }
         }
 
@@ -66,6 +69,8 @@ namespace ScanSnapScanner
             {
                 var subKey = scanSnapSoftWareKey.CreateSubKey("WellaFen ScanSnapScanner");
                 subKey.SetValue("Version", @"0.1.0");
+                subKey.Close();
+                scanSnapSoftWareKey.Close();
             }
         }
 
@@ -89,6 +94,7 @@ namespace ScanSnapScanner
                 {
                     extensionKey.DeleteSubKeyTree("WellaFen ScanSnapScanner");
                 }
+                extensionKey.Close();
             }
 
             RegistryKey swKey = null;
@@ -106,6 +112,7 @@ namespace ScanSnapScanner
                 {
                     swKey.DeleteSubKeyTree("WellaFen ScanSnapScanner");
                 }
+                swKey.Close();
             }
             new Logger().Trace("Clean up Registry Keys Done.");
         }

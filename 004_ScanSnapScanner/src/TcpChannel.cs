@@ -89,6 +89,12 @@ namespace ScanSnapScanner
 
             // 缓冲区随实际收到的数据增长
             byte[] buff = new byte[Math.Min(bodyLenght, InitialBodyBufferSize)];
+            if (buff.Length == 0)
+            {
+                HandleMessage(buff);
+                BeginReceive();
+                return;
+            }
             socket.BeginReceive(buff, 0, buff.Length, SocketFlags.None, OnReceivedBody, new object[] { buff, 0, bodyLenght });
         }
 
@@ -100,7 +106,19 @@ namespace ScanSnapScanner
             int index = (int)state[1];
             int lenght = (int)state[2];
 
-            int recordCount = socket.EndReceive(ar);
+            int recordCount = 0;
+            try
+            {
+                recordCount = socket.EndReceive(ar);
+            }
+            catch (SocketException)
+            {
+
+            }
+            catch (ObjectDisposedException)
+            {
+                // 已被Close()关闭
+            }
             if (recordCount == 0)
             {
                 // 出错，网络断开

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Text;
 using Microsoft.Win32;
 using ScanSnapScanner;
 using Xunit;
@@ -70,6 +71,11 @@ namespace EvtaZo.Tests.Scanner
             var scanned = Path.Combine(Path.GetDirectoryName(feed), "Scanned");
             var earlierScans = Directory.Exists(scanned) ? Directory.GetDirectories(scanned) : new string[0];
 
+            foreach (var other in new[] { "no xml", "<message/>" }) // not requests: passed over, the channel goes on serving
+            {
+                var frame = ScannerHost.Frame(Encoding.UTF8.GetBytes(other));
+                stream.Write(frame, 0, frame.Length);
+            }
             ScannerHost.Send(stream, "start scan");
 
             Assert.Equal("scan begin", ScannerHost.Receive(stream).SelectSingleNode("/message/type").InnerText);
