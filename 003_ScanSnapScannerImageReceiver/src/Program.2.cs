@@ -28,8 +28,8 @@ namespace ScanSnapScannerImageReceiver {	partial class Program {		private static
 		/// </summary>
 		private static int GetPort() {
 			using (StreamReader reader = new StreamReader(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "ScanSnapScanner.config"))) {
-				// ReadLine yields null on an empty file, and Regex.Match throws on null input.
-				Match m = Regex.Match(reader.ReadLine(), @"^\s*image_receiver_listen_port\s*=\s*(\d+)\s*$");
+				// An empty file has no first line; it is matched as an empty line, so 0 is returned.
+				Match m = Regex.Match(reader.ReadLine() ?? string.Empty, @"^\s*image_receiver_listen_port\s*=\s*(\d+)\s*$");
 				// Overflows on digit runs beyond int range.
 				if (m.Success) return int.Parse(m.Groups[1].Value);
 				return 0;
