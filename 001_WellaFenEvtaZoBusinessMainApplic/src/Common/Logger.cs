@@ -155,6 +155,8 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Common
             }
             catch (Exception)
             {
+                // Lets the next Log call start a new worker for the entries still queued.
+                logThread = null;
             }
         }
 
@@ -181,7 +183,14 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Common
                 logFileStream.Flush();
                 logFileStream.Dispose();
                 FileInfo fileInfo = new FileInfo(LogFilePath);
-                fileInfo.MoveTo(Path.Combine(Path.GetDirectoryName(LogFilePath), Path.GetFileNameWithoutExtension(LogFilePath) + String.Format("{0}.bak", DateTime.Now.ToString("yyyyMMdd HHmmss"))));
+                // If the move fails, the stream is still reopened and the same file grows on.
+                try
+                {
+                    fileInfo.MoveTo(Path.Combine(Path.GetDirectoryName(LogFilePath), Path.GetFileNameWithoutExtension(LogFilePath) + String.Format("{0}.bak", DateTime.Now.ToString("yyyyMMdd HHmmss"))));
+                }
+                catch (Exception)
+                {
+                }
                 logFileStream = new FileStream(LogFilePath, FileMode.Append, FileAccess.Write, FileShare.Read, 1048576);
             }
             catch (Exception)

@@ -494,6 +494,9 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
         /// </summary>
         private void AboutDownloadingState()
         {
+            // Every download starts from 0, so the first speed is not taken against the size
+            // reached by an earlier download.
+            _tempSize = 0;
             XCheckButton.Visibility = Visibility.Collapsed;
             XDownloadButton.Visibility = Visibility.Collapsed;
             XInstallButton.Visibility = Visibility.Collapsed;

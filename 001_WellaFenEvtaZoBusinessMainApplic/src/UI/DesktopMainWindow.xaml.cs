@@ -480,8 +480,11 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
                 { 
                     try
                     {
-                        var p = new Ping();
-                        var pReply = p.Send("scanner.example");
+                        PingReply pReply;
+                        using (var p = new Ping())
+                        {
+                            pReply = p.Send("scanner.example");
+                        }
                         if (pReply != null && pReply.Status == IPStatus.Success)
                         {
                             if (GlobalCache.HasNetworkError)
@@ -2201,7 +2204,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
             {
                 var saveFileDialog = new System.Windows.Forms.SaveFileDialog
                     {
-                        Filter = "*.png|.png"
+                        Filter = "*.png|*.png"
                     };
                 if (saveFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {

@@ -25,7 +25,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
 
         private Point mousePoint;
 
-        private String emailStr = @"([a-zA-Z0-9_\.\-])+\@(([a-zA-Z0-9\-])+\.)+([a-zA-Z0-9]{2,5})+";
+        private String emailStr = @"^([a-zA-Z0-9_\.\-])+\@(([a-zA-Z0-9\-])+\.)+([a-zA-Z0-9]{2,})$";
 
         private readonly ResourceDictionary myWindowResouce = Application.Current.Resources;
         private Button maxButton;

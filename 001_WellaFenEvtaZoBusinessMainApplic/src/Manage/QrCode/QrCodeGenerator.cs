@@ -32,8 +32,6 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.QrCode
                 var currentLogoBorderControl = UI.DesktopMainWindow.Instance.MLogoBorder;
                 var currentProductImageControl = UI.DesktopMainWindow.Instance.MProductImage;
 
-                var saveImageStream = new FileStream(filePath, FileMode.Create);
-
                 DrawingVisual drawingVisual = new DrawingVisual();
                 using (DrawingContext drawingContext = drawingVisual.RenderOpen())
                 {
@@ -74,9 +72,10 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.QrCode
 
                 var png = new PngBitmapEncoder();
                 png.Frames.Add(BitmapFrame.Create(bmp));
-                png.Save(saveImageStream);
-
-                saveImageStream.Close();
+                using (var saveImageStream = new FileStream(filePath, FileMode.Create))
+                {
+                    png.Save(saveImageStream);
+                }
             }
             catch (Exception ex)
             {

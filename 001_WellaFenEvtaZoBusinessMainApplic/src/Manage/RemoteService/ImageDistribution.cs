@@ -28,7 +28,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.RemoteService
         public bool IsFinished
         {
             // With no senders, All returns true, so an empty distributor counts as finished.
-            get { return _imageSenders.All(s => s.IsFinished); }
+            get { lock (typeof(ImageDistribution)) return _imageSenders.All(s => s.IsFinished); }
         }
 
         private readonly List<ImageSender> _imageSenders = new List<ImageSender>();
@@ -79,7 +79,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.RemoteService
 
         public ImageSender GetImageSender(string userId)
         {
-            return _imageSenders.FirstOrDefault(s => s.User.Id == userId);
+            lock (typeof(ImageDistribution)) return _imageSenders.FirstOrDefault(s => s.User.Id == userId);
         }
     }
 }

@@ -102,7 +102,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.RemoteService
                         {
                             db.ExecuteSql(string.Format("UPDATE mobileusersession SET imagecount=imagecount+1 WHERE ID='{0}'", EscapeSql(sendImage.SessionId)));
                         }
-                        UploadedCount++;
+                        lock (_lockObj) UploadedCount++;
                         continue;
                     }
 
@@ -124,7 +124,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.RemoteService
                         // Counted as done for this run so the items behind it go on; its row stays
                         // pending, so the next start tries it again.
                         sendImage.Upload = 1;
-                        UploadedCount++;
+                        lock (_lockObj) UploadedCount++;
                         continue;
                     }
 
@@ -217,7 +217,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.RemoteService
                     }
                     //5. store result to local database
                     sendImage.Upload = 1;
-                    UploadedCount++;
+                    lock (_lockObj) UploadedCount++;
 
                     var userDbHelper = new UserDbHelper();
                     userDbHelper.ExecuteSql(string.Format("UPDATE imagetagversion SET UPLOAD=1 WHERE ID='{0}'", EscapeSql(sendImage.Id)));
@@ -313,7 +313,11 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.RemoteService
 
             // Images already at least 600 on both sides are returned as the original bytes, not
             // re-encoded.
-            if (image.Width >= 600 && image.Height >= 600) return imageBytes;
+            if (image.Width >= 600 && image.Height >= 600)
+            {
+                image.Dispose();
+                return imageBytes;
+            }
 
             // Scales so the shorter side becomes 600, which only ever enlarges: 400x1000 gives
             // rate 1.5 and a 600x1500 result.
@@ -331,6 +335,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.RemoteService
                     Convert.ToInt32(resizeRate * image.Width),
                     Convert.ToInt32(resizeRate * image.Height));
             }
+            image.Dispose();
 
             var imageCodecInfo = GetEncoderInfo(ImageFormat.Jpeg);
             var encoder = System.Drawing.Imaging.Encoder.Quality;
@@ -340,6 +345,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.RemoteService
                 {Param = {[0] =  new EncoderParameter(encoder, 80L)}};
             var resultStream = new MemoryStream();
             bitmap.Save(resultStream, imageCodecInfo, encoderParameters);
+            bitmap.Dispose();
 
             return resultStream.ToArray();
         }
@@ -371,7 +377,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.RemoteService
         public List<ImageTagVersion> GetUnfinishedList()
         {
             // Returns a copy, so removing items from it leaves the queue unchanged.
-            return new List<ImageTagVersion>(_imageList.Where(i => i.Upload != 1));
+            lock (_lockObj) return new List<ImageTagVersion>(_imageList.Where(i => i.Upload != 1));
         }
 
         public void AddImage(ImageTagVersion image)

@@ -159,6 +159,8 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI.UserControls
                 };
             }
             _finishImage = this.GetTemplateChild(FinishImageName) as Image;
+            // The template can be applied again; removing first keeps a single subscription.
+            MessageHubSuite.CurrentSuite.NotificationArrived -= new Action<NotificationMessage>(CurrentSuite_NotificationArrived);
             MessageHubSuite.CurrentSuite.NotificationArrived += new Action<NotificationMessage>(CurrentSuite_NotificationArrived);
         }
 

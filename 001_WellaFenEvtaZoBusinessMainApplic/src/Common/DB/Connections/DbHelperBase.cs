@@ -95,7 +95,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Common.DB.Connections
                         valuesBuilder.Append(string.Format("@{0},", propertyInfo.Name.ToLower()));
                         command.Parameters.Add(new SQLiteParameter(
                             string.Format("@{0}", propertyInfo.Name.ToLower()),
-                            ConvertSystemTypeToDbType(type)));
+                            ConvertSystemTypeToDbType(propertyInfo.PropertyType)));
                         command.Parameters[index].Value = propertyInfo.GetValue(obj, null);
                         index++;
                     }
@@ -139,7 +139,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Common.DB.Connections
                         builder.Append(string.Format("{0}=@{0}", propertyInfo.Name.ToLower()));
                         command.Parameters.Add(new SQLiteParameter(
                             string.Format("@{0}", propertyInfo.Name.ToLower()),
-                            ConvertSystemTypeToDbType(type)));
+                            ConvertSystemTypeToDbType(propertyInfo.PropertyType)));
                         command.Parameters[0].Value = propertyInfo.GetValue(obj, null);
                         break;
                     }
@@ -179,7 +179,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Common.DB.Connections
                         fieldsSetBuilder.Append(string.Format("\"{0}\"=@{0},", propertyInfo.Name.ToLower()));
                         command.Parameters.Add(new SQLiteParameter(
                             string.Format("@{0}", propertyInfo.Name.ToLower()),
-                            ConvertSystemTypeToDbType(type)));
+                            ConvertSystemTypeToDbType(propertyInfo.PropertyType)));
                         command.Parameters[index].Value = propertyInfo.GetValue(obj, null);
                         index++;
                     }
@@ -198,7 +198,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Common.DB.Connections
                         fieldsSetBuilder.Append(string.Format("\"{0}\"=@{0}", propertyInfo.Name.ToLower()));
                         command.Parameters.Add(new SQLiteParameter(
                             string.Format("@{0}", propertyInfo.Name.ToLower()),
-                            ConvertSystemTypeToDbType(type)));
+                            ConvertSystemTypeToDbType(propertyInfo.PropertyType)));
                         command.Parameters[0].Value = propertyInfo.GetValue(obj, null);
                         break;
                     }
@@ -232,7 +232,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Common.DB.Connections
                     keyBuilder.Append(string.Format("\"{0}\"=@{0}", propertyInfo.Name.ToLower()));
                     command.Parameters.Add(new SQLiteParameter(
                                         string.Format("@{0}", propertyInfo.Name.ToLower()),
-                                        ConvertSystemTypeToDbType(type)));
+                                        ConvertSystemTypeToDbType(propertyInfo.PropertyType)));
                     command.Parameters[0].Value = propertyInfo.GetValue(obj, null);
                     break;
                 }

@@ -96,11 +96,15 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Common.DB.Connections
             {
                 return null;
             }
-            var command = new SQLiteCommand(SqLiteConnection) { CommandText = sql };
-            var dataTable = new DataTable();
-            var reader = command.ExecuteReader();
-            dataTable.Load(reader);
-            return dataTable;
+            using (var command = new SQLiteCommand(SqLiteConnection) { CommandText = sql })
+            {
+                var dataTable = new DataTable();
+                using (var reader = command.ExecuteReader())
+                {
+                    dataTable.Load(reader);
+                }
+                return dataTable;
+            }
         }
 
         #region CurrentUserID

@@ -54,6 +54,8 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.MessageHub.SocketProto
                         return Parse<ReportUploadFileResult>(json);
                     case SocketMessageTypes.ResponsePcInitData:
                         return Parse<ResponsePcInitData>(json);
+                    case SocketMessageTypes.ResponseUploadResultReport:
+                        return Parse<ResponseUploadResultReportData>(json);
                     case SocketMessageTypes.MobileUserOccupy:
                         return Parse<MobileUserOccupyMessage>(json);
                     case SocketMessageTypes.MobileUserReleaseOccupy:

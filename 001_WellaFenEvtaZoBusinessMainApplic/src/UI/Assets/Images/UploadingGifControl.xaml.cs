@@ -24,6 +24,10 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI.Assets.Images
 			timer.Interval = new TimeSpan(0, 0, 0, 0, 42);
 			timer.Tick += timer_Tick;
 			timer.Start();
+			// Stopped while unloaded, so the timer does not keep the control alive, and started
+			// again when the control is loaded again.
+			Loaded += (s, e) => timer.Start();
+			Unloaded += (s, e) => timer.Stop();
 		}
         int count = 1;
 		void timer_Tick(object sender, EventArgs e)
