@@ -542,10 +542,9 @@ namespace WellaFen.EvtaZo.Business.MainApplication
                 // The archive sits beside the log folder; e.g. folder C:\Logs\CC gives
                 // C:\Logs\CC.bak and, for the zip, C:\Logs\CC.zip.
                 string archivedLogFilePath = Path.Combine(Path.GetDirectoryName(Logger.LogFileFolder), Path.GetFileNameWithoutExtension(Logger.LogFileFolder) + ".bak");
-                // File.Delete ignores a missing file. Removing the old archive first keeps
-                // File.Copy from failing on an existing target.
+                // File.Delete ignores a missing file. The old archive is removed first, and the
+                // log is read with write sharing: the logger keeps the file open for writing.
                 File.Delete(archivedLogFilePath);
-                // Read with write sharing: the logger keeps the file open for writing.
                 using (var source = new FileStream(Logger.LogFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 using (var target = File.Create(archivedLogFilePath)) source.CopyTo(target);
 

@@ -150,10 +150,11 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
                         // "C:\Logs\App.bak". With a trailing separator it becomes
                         // "C:\Logs\App\.bak".
                         bakpath = Path.Combine(Path.GetDirectoryName(Logger.LogFileFolder), Path.GetFileNameWithoutExtension(Logger.LogFileFolder) + ".bak");
-                        // File.Copy without overwrite throws if the target exists, so a leftover
-                        // copy from a failed run is removed first.
+                        // A leftover copy from a failed run is removed first. The log is read with
+                        // write sharing: the logger keeps the file open for writing.
                         File.Delete(bakpath);
-                        File.Copy(Logger.LogFilePath, bakpath);
+                        using (var source = new FileStream(Logger.LogFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                        using (var target = File.Create(bakpath)) source.CopyTo(target);
                         byte[] content = File.ReadAllBytes(bakpath);
                         // Produces zlib-framed deflate data, so the receiver must inflate the zlib
                         // format.
