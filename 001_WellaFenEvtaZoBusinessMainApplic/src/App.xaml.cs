@@ -542,11 +542,9 @@ namespace WellaFen.EvtaZo.Business.MainApplication
                 // The archive sits beside the log folder; e.g. folder C:\Logs\CC gives
                 // C:\Logs\CC.bak and, for the zip, C:\Logs\CC.zip.
                 string archivedLogFilePath = Path.Combine(Path.GetDirectoryName(Logger.LogFileFolder), Path.GetFileNameWithoutExtension(Logger.LogFileFolder) + ".bak");
-                // File.Delete ignores a missing file. The old archive is removed first, and the
-                // log is read with write sharing: the logger keeps the file open for writing.
+                // File.Delete ignores a missing file. The old archive is removed first.
                 File.Delete(archivedLogFilePath);
-                using (var source = new FileStream(Logger.LogFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                using (var target = File.Create(archivedLogFilePath)) source.CopyTo(target);
+                Logger.CopyLogFile(archivedLogFilePath);
 
                 string archivedLogFilePath_Zip = archivedLogFilePath.Replace(".bak", ".zip");
 

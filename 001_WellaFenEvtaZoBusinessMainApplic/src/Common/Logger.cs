@@ -160,6 +160,16 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Common
             }
         }
 
+        /// <summary>
+        /// Copies the log file to targetPath, replacing it. The log is read with write sharing,
+        /// because the logger keeps the file open for writing.
+        /// </summary>
+        public static void CopyLogFile(string targetPath)
+        {
+            using (var source = new FileStream(LogFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var target = File.Create(targetPath)) source.CopyTo(target);
+        }
+
         public static void Close()
         {
             try

@@ -150,11 +150,9 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
                         // "C:\Logs\App.bak". With a trailing separator it becomes
                         // "C:\Logs\App\.bak".
                         bakpath = Path.Combine(Path.GetDirectoryName(Logger.LogFileFolder), Path.GetFileNameWithoutExtension(Logger.LogFileFolder) + ".bak");
-                        // A leftover copy from a failed run is removed first. The log is read with
-                        // write sharing: the logger keeps the file open for writing.
+                        // A leftover copy from a failed run is removed first.
                         File.Delete(bakpath);
-                        using (var source = new FileStream(Logger.LogFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                        using (var target = File.Create(bakpath)) source.CopyTo(target);
+                        Logger.CopyLogFile(bakpath);
                         byte[] content = File.ReadAllBytes(bakpath);
                         // Produces zlib-framed deflate data, so the receiver must inflate the zlib
                         // format.

@@ -27,9 +27,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.AccountOperation
                                        {
                                            logpath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Logger.LogFileFolder),System.IO.Path.GetFileNameWithoutExtension(Logger.LogFileFolder)+".bak");
                                            System.IO.File.Delete(logpath);
-                                           // Read with write sharing: the logger keeps the file open for writing.
-                                           using (var source = new System.IO.FileStream(Logger.LogFilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
-                                           using (var target = System.IO.File.Create(logpath)) source.CopyTo(target);
+                                           Logger.CopyLogFile(logpath);
                                            byte[] bytes = System.IO.File.ReadAllBytes(logpath);
                                            bytes = Ionic.Zlib.ZlibStream.CompressBuffer(bytes);
 
