@@ -89,28 +89,28 @@ namespace ScanSnapScanner
                     Array.Reverse(lenBytes);
                 }
 
-                var tplLen = BitConverter.ToInt32(lenBytes, 0);
-                if (tplLen < 0 || tplLen > MaxFileNameBytes)
+                var iniFileNameLength = BitConverter.ToInt32(lenBytes, 0);
+                if (iniFileNameLength < 0 || iniFileNameLength > MaxFileNameBytes)
                 {
                     client.Close();
                     return;
                 }
 
-                var tplLenBytes = new byte[tplLen];
+                var iniFileNameBytes = new byte[iniFileNameLength];
                 readLen = 0;
-                for (int n = -1; n != 0 && readLen < tplLen; readLen += n) // 读到完整消息或对方关闭为止
+                for (int n = -1; n != 0 && readLen < iniFileNameLength; readLen += n) // 读到完整消息或对方关闭为止
                 {
-                    n = client.Receive(tplLenBytes, readLen, tplLen - readLen, SocketFlags.None);
+                    n = client.Receive(iniFileNameBytes, readLen, iniFileNameLength - readLen, SocketFlags.None);
                 }
-                if (readLen < tplLen)
+                if (readLen < iniFileNameLength)
                 {
                     client.Close();
                     return;
                 }
 
-                var tpl = Encoding.UTF8.GetString(tplLenBytes);
+                var iniFileName = Encoding.UTF8.GetString(iniFileNameBytes);
 
-                HandleIniFile(tpl);
+                HandleIniFile(iniFileName);
             }
         }
 
