@@ -120,27 +120,27 @@ namespace ScanSnapScanner
 
         private bool IsErrorPageShow()
         {
-            IntPtr sshomewin_mainwin_hwnd = (IntPtr)0;
-            IntPtr sspaperwin_mainwin_hwnd = (IntPtr)0;
-            const string PfuSsThumbnailMainClassName = "PfuSsThumbnail MainWndClass";///+!< for find window name. \
+            IntPtr thumbnailHwnd = (IntPtr)0;
+            IntPtr homeDialogHwnd = (IntPtr)0;
+            const string PfuSsThumbnailMainClassName = "PfuSsThumbnail MainWndClass";
 
-            sspaperwin_mainwin_hwnd = FindWindow("#32770", null);
-            sshomewin_mainwin_hwnd = FindWindow(PfuSsThumbnailMainClassName, null);
+            homeDialogHwnd = FindWindow("#32770", null);
+            thumbnailHwnd = FindWindow(PfuSsThumbnailMainClassName, null);
 
-            if (sspaperwin_mainwin_hwnd != (IntPtr)0)
+            if (homeDialogHwnd != (IntPtr)0)
             {
                 System.Text.StringBuilder windowName = new System.Text.StringBuilder(256);//预设最大长度256位
-                GetWindowText(sspaperwin_mainwin_hwnd, windowName, windowName.Capacity);
+                GetWindowText(homeDialogHwnd, windowName, windowName.Capacity);
                 if (windowName.Length > 0 && windowName.ToString().StartsWith("ScanSnap Home"))
                 {
                     return true;
                 }
             }
 
-            if (sshomewin_mainwin_hwnd != (IntPtr)0)
+            if (thumbnailHwnd != (IntPtr)0)
             {
                 System.Text.StringBuilder windowName = new System.Text.StringBuilder(256);//预设最大长度256位
-                GetWindowText(sshomewin_mainwin_hwnd, windowName, windowName.Capacity);
+                GetWindowText(thumbnailHwnd, windowName, windowName.Capacity);
                 if (windowName.Length > 0 && windowName.ToString().StartsWith("ScanSnap Manager"))
                 {
                     return true;
@@ -152,12 +152,12 @@ namespace ScanSnapScanner
 
         private bool IsRunningPageShow()
         {
-            IntPtr sshome_img_win = (IntPtr)0;
-            const string GetImageWindowName = "ScanSnap Manager GetImgClass";///+!< for find window name. \
+            IntPtr getImageHwnd = (IntPtr)0;
+            const string GetImageClassName = "ScanSnap Manager GetImgClass";
 
-            sshome_img_win = FindWindow(GetImageWindowName, null);
+            getImageHwnd = FindWindow(GetImageClassName, null);
 
-            return sshome_img_win != (IntPtr)0;
+            return getImageHwnd != (IntPtr)0;
         }
     }
 }
