@@ -5,14 +5,14 @@ namespace ScanSnapScanner
 {
     public static class MessageDialog
     {
-        static readonly uint MB_OK = (uint)0x00000000L;
+        static readonly uint MB_OK = 0x00000000;
 
         [DllImport("User32.dll")]
         static extern int MessageBox(IntPtr hWnd, String lpText, String lpCaption, uint uType);
 
         public static void Show(string text)
         {
-            MessageBox((IntPtr)0, text, "WellaFen ScanSnapScanner", MB_OK);
+            MessageBox(IntPtr.Zero, text, "WellaFen ScanSnapScanner", MB_OK);
         }
     }
 }

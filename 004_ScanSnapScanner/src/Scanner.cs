@@ -19,7 +19,7 @@ namespace ScanSnapScanner
         ScannerDirectoryWatcher scannerDirectoryWatcher = new ScannerDirectoryWatcher();
         ScannedImageReceiverAdapter imageReceiverAdapter = new ScannedImageReceiverAdapter();
 
-        ScannerStatus status = new ScannerStatus();
+        ScannerStatus status = ScannerStatus.Idle;
         DateTime resumeTime;
 
         Timer scanTimeOutTimer;
@@ -110,12 +110,12 @@ namespace ScanSnapScanner
 
         void StartScanTimeoutTimer()
         {
-            this.scanTimeOutTimer.Change(TimeSpan.FromSeconds(10), TimeSpan.FromMilliseconds(-1));
+            this.scanTimeOutTimer.Change(TimeSpan.FromSeconds(10), Timeout.InfiniteTimeSpan);
         }
 
         void StopScanTimeoutTimer()
         {
-            this.scanTimeOutTimer.Change(-1, -1);
+            this.scanTimeOutTimer.Change(Timeout.Infinite, Timeout.Infinite);
         }
 
         void OnScanTimeoutTimerTick(object state)

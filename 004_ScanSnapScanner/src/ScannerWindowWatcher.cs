@@ -120,14 +120,14 @@ namespace ScanSnapScanner
 
         private bool IsErrorPageShow()
         {
-            IntPtr thumbnailHwnd = (IntPtr)0;
-            IntPtr homeDialogHwnd = (IntPtr)0;
+            IntPtr thumbnailHwnd = IntPtr.Zero;
+            IntPtr homeDialogHwnd = IntPtr.Zero;
             const string PfuSsThumbnailMainClassName = "PfuSsThumbnail MainWndClass";
 
             homeDialogHwnd = FindWindow("#32770", null);
             thumbnailHwnd = FindWindow(PfuSsThumbnailMainClassName, null);
 
-            if (homeDialogHwnd != (IntPtr)0)
+            if (homeDialogHwnd != IntPtr.Zero)
             {
                 System.Text.StringBuilder windowName = new System.Text.StringBuilder(256);//预设最大长度256位
                 GetWindowText(homeDialogHwnd, windowName, windowName.Capacity);
@@ -137,7 +137,7 @@ namespace ScanSnapScanner
                 }
             }
 
-            if (thumbnailHwnd != (IntPtr)0)
+            if (thumbnailHwnd != IntPtr.Zero)
             {
                 System.Text.StringBuilder windowName = new System.Text.StringBuilder(256);//预设最大长度256位
                 GetWindowText(thumbnailHwnd, windowName, windowName.Capacity);
@@ -152,12 +152,12 @@ namespace ScanSnapScanner
 
         private bool IsRunningPageShow()
         {
-            IntPtr getImageHwnd = (IntPtr)0;
+            IntPtr getImageHwnd = IntPtr.Zero;
             const string GetImageClassName = "ScanSnap Manager GetImgClass";
 
             getImageHwnd = FindWindow(GetImageClassName, null);
 
-            return getImageHwnd != (IntPtr)0;
+            return getImageHwnd != IntPtr.Zero;
         }
     }
 }

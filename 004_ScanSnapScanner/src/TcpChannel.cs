@@ -133,7 +133,7 @@ namespace ScanSnapScanner
             {
                 if (receivedLength == buff.Length)
                 {
-                    Array.Resize(ref buff, (int)Math.Min((long)lenght, (long)buff.Length * 2));
+                    Array.Resize(ref buff, (int)Math.Min(lenght, (long)buff.Length * 2));
                 }
                 socket.BeginReceive(buff, receivedLength, buff.Length - receivedLength, SocketFlags.None, OnReceivedBody, new object[] { buff, receivedLength, lenght });
                 return;
