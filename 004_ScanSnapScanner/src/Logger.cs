@@ -40,8 +40,7 @@ namespace ScanSnapScanner
             {
                 if (logQueue.Count > 0)
                 {
-                    var logdir = LogDir;
-                    using (var fileStream = new FileStream(Path.Combine(logdir, DateTime.Now.ToString("yyyy-MM-dd") + ".log"), FileMode.Append, FileAccess.Write, FileShare.None))
+                    using (var fileStream = new FileStream(Path.Combine(LogDir, DateTime.Now.ToString("yyyy-MM-dd") + ".log"), FileMode.Append, FileAccess.Write, FileShare.None))
                     using (var sw = new StreamWriter(fileStream))
                     {
                         Log log;

@@ -63,12 +63,11 @@ namespace ScanSnapScanner
             }
 
             var ori = this.lastScannedImage;
-            var final = filepath;
             this.lastScannedImage = null;
-            new Logger().Info("scanned card, " + ori + ", " + final);
+            new Logger().Info("scanned card, " + ori + ", " + filepath);
 
             if (ScannedImages != null)
-                this.ScannedImages(new string[] { ori, final });
+                this.ScannedImages(new string[] { ori, filepath });
         }
 
         public ScannerStatus GetStatus()
@@ -196,12 +195,11 @@ namespace ScanSnapScanner
 
         void DeleteImageCache()
         {
-            var imagedir = this.imageCacheDir;
             if (!Directory.Exists(imageCacheDir))
             {
                 return; // no need.
             }
-            var files = Directory.GetFiles(imagedir);
+            var files = Directory.GetFiles(imageCacheDir);
             foreach (var file in files)
             {
                 var fileBirthTime = File.GetCreationTime(file);
