@@ -25,23 +25,23 @@ namespace ScanSnapScanner
             var exePath = Path.Combine(folder, "ScanSnapScannerImageReceiver.exe");
             var generalSettingFile = Path.Combine(folder, "LinkageSettingFile.ini"); // doesn't matter.
 
-            RegistryKey scanSnapSoftWareKey = null;
+            RegistryKey pfuKey = null;
             if (Environment.Is64BitOperatingSystem)
             {
-                scanSnapSoftWareKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\PFU");
+                pfuKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\PFU");
             }
             else
             {
-                scanSnapSoftWareKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\PFU");
+                pfuKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\PFU");
             }
-            if (scanSnapSoftWareKey != null)
+            if (pfuKey != null)
             {
-                var scanSnapExtensionKey = scanSnapSoftWareKey.OpenSubKey("ScanSnap Extension", true);
+                var scanSnapExtensionKey = pfuKey.OpenSubKey("ScanSnap Extension", true);
                 if (scanSnapExtensionKey == null)
                 {
-                    var pfuWowKey = Registry.LocalMachine.OpenSubKey(Environment.Is64BitOperatingSystem ? @"SOFTWARE\Wow6432Node\PFU" : @"SOFTWARE\PFU", true);
-                    scanSnapExtensionKey = pfuWowKey.CreateSubKey("ScanSnap Extension");
-                    pfuWowKey.Close();
+                    var writablePfuKey = Registry.LocalMachine.OpenSubKey(Environment.Is64BitOperatingSystem ? @"SOFTWARE\Wow6432Node\PFU" : @"SOFTWARE\PFU", true);
+                    scanSnapExtensionKey = writablePfuKey.CreateSubKey("ScanSnap Extension");
+                    writablePfuKey.Close();
                 }
                 var subKey = scanSnapExtensionKey.CreateSubKey("WellaFen ScanSnapScanner");
                 subKey.SetValue("", exePath);
@@ -49,7 +49,7 @@ namespace ScanSnapScanner
                 subKey.SetValue("Path", folder);
                 subKey.Close();
                 scanSnapExtensionKey.Close();
-                scanSnapSoftWareKey.Close();
+                pfuKey.Close();
             }
         }
 
