@@ -34,10 +34,10 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.Manage
         {
             ProcessEvent(Percentage);
         }
-        public static event Action<bool> IsOpenOutlookEvent;
-        public static void IsOpenOutlookFunction(bool IsOpenOutlook)
+        public static event Action<bool> IsOpenMainApplicationEvent;
+        public static void IsOpenMainApplicationFunction(bool IsOpenMainApplication)
         {
-            IsOpenOutlookEvent(IsOpenOutlook);
+            IsOpenMainApplicationEvent(IsOpenMainApplication);
         }
     }
 }

@@ -76,7 +76,7 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI
             GlobalCache.Bootstrapper.Progress += Bootstrapper_Progress;
             GlobalCache.Bootstrapper.Error += Bootstrapper_Error;
 
-            InstallEventHandler.IsOpenOutlookEvent += obj => _isNeedOpenMainApplication = obj;
+            InstallEventHandler.IsOpenMainApplicationEvent += obj => _isNeedOpenMainApplication = obj;
 
             //安装开始时
             InstallEventHandler.InstallStartEvent += obj =>
@@ -156,15 +156,15 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI
                        if (_isInstallState)
                        {
                            // Launching the app on exit is the default after an install.
-                           // IsOpenOutlookEvent or ExitEvent can still change it.
+                           // IsOpenMainApplicationEvent or ExitEvent can still change it.
                            _isNeedOpenMainApplication = true;
                            EndView.MtxtSuccess.Text = CultureResFetcher.GetUiString("KEY_INSTALL_SUCCESSFUL_INTRODUCTION");
                        }
                        else
                        {
                            // After an uninstall the launch option is cleared and hidden.
-                           EndView.ChBIsOpenOutlook.IsChecked = false;
-                           EndView.ChBIsOpenOutlook.Visibility = System.Windows.Visibility.Collapsed;
+                           EndView.ChBIsOpenMainApplication.IsChecked = false;
+                           EndView.ChBIsOpenMainApplication.Visibility = System.Windows.Visibility.Collapsed;
                            EndView.MtxtSuccess.Text = CultureResFetcher.GetUiString("KEY_UNINSTALL_SUCCESS");
                            // Per-user data is removed only once the uninstall has succeeded.
                            DeleteFiles();
@@ -380,7 +380,7 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI
 
         private void ConfirmCloseMainApplicationBeforeAction(bool _IsInstall)
         {
-            // Kept so CloseOutlook can kill exactly these processes.
+            // Kept so CloseMainApplication can kill exactly these processes.
             _Process = System.Diagnostics.Process.GetProcessesByName("EvtaZo Connector for Scanners");
             if (!_Process.Count().Equals(0))
             {
@@ -388,7 +388,7 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI
                     box.ShowDialog();
                     if (box.Result == MessageBoxResult.OK)
                     {
-                        CloseOutlook();
+                        CloseMainApplication();
                         if (_IsInstall)
                         {
                             InstallFunction();
@@ -417,7 +417,7 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI
             }
         }
 
-        private void CloseOutlook()
+        private void CloseMainApplication()
         {
             if (_Process == null)
             {

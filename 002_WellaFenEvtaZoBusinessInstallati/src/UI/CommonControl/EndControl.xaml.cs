@@ -28,18 +28,18 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI.Comm
         {
             // The box is checked in XAML, so opening the app after finishing is the default. A
             // null state counts as false.
-            InstallEventHandler.ExitFunction(ChBIsOpenOutlook.IsChecked == true);
+            InstallEventHandler.ExitFunction(ChBIsOpenMainApplication.IsChecked == true);
         }
 
-        private void ChBIsOpenOutlook_Click(object sender, RoutedEventArgs e)
+        private void ChBIsOpenMainApplication_Click(object sender, RoutedEventArgs e)
         {
             // Hands the box's state on, so closing the window with X keeps the user's choice.
-            InstallEventHandler.IsOpenOutlookFunction(ChBIsOpenOutlook.IsChecked == true);
+            InstallEventHandler.IsOpenMainApplicationFunction(ChBIsOpenMainApplication.IsChecked == true);
         }
 
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
-            ChBIsOpenOutlook.Content = CultureResFetcher.GetUiString("KEY_INSTALL_AUTO_OPEN_OUTLOOK");
+            ChBIsOpenMainApplication.Content = CultureResFetcher.GetUiString("KEY_INSTALL_AUTO_OPEN_OUTLOOK");
             mbtnFinish.Content = CultureResFetcher.GetUiString("KEY_INSTALL_SUCCESSFUL_FINISH");
         }
     }
