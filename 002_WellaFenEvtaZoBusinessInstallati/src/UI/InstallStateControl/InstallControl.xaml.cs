@@ -43,7 +43,7 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI.Inst
             }
         }
 
-        private void ScanFileButton_Click(object sender, RoutedEventArgs e)
+        private void xbtnModify_Click(object sender, RoutedEventArgs e)
         {
             System.Windows.Forms.FolderBrowserDialog xFileDialog = new System.Windows.Forms.FolderBrowserDialog();
             xFileDialog.ShowNewFolderButton = true;
