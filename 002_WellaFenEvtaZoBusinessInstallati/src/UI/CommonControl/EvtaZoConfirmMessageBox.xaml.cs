@@ -118,18 +118,18 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI.Comm
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             xbtnOk.Content = CultureResFetcher.GetUiString("KEY_COMMON_CONFIRM");
-            xbtnCancle.Content = CultureResFetcher.GetUiString("KEY_COMMON_CANCEL");
+            xbtnCancel.Content = CultureResFetcher.GetUiString("KEY_COMMON_CANCEL");
 
             isClosed = false;
         }
 
-        private void xbtnLogin_Click(object sender, RoutedEventArgs e)
+        private void xbtnOk_Click(object sender, RoutedEventArgs e)
         {
             Result = MessageBoxResult.OK;
             Close();
         }
 
-        private void xbtnCancle_Click(object sender, RoutedEventArgs e)
+        private void xbtnCancel_Click(object sender, RoutedEventArgs e)
         {
             Close();
         }
