@@ -9,6 +9,6 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI
 
         public int ErrorCode { get; set; }
 
-        public string ErrorReson { get; set; }
+        public string ErrorReason { get; set; }
     }
 }

@@ -41,7 +41,7 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI
         /// <summary>
         /// Set when the user confirms leaving. The blocked Progress callback then answers Cancel.
         /// </summary>
-        private bool _isRoback;
+        private bool _isRollback;
         private bool _isNeedOpenMainApplication;
         private bool _isProcessFinish;
         private System.Diagnostics.Process[] _Process;
@@ -139,7 +139,7 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI
                        }
 
                        ErrorView.xlblErrorCode.Content = _ErrorHelp.ErrorCode.ToString(CultureInfo.InvariantCulture);
-                       ErrorView.xlblErrorMessage.Text = _ErrorHelp.ErrorReson;
+                       ErrorView.xlblErrorMessage.Text = _ErrorHelp.ErrorReason;
 
                        xgdFrame.Children.Clear();
                        xgdFrame.Children.Add(ErrorView);
@@ -183,7 +183,7 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI
                 // Holds the engine's apply at this callback until the user answers the exit
                 // confirmation. The UI thread keeps running meanwhile.
                 autoEvent.WaitOne();
-                if (_isRoback)
+                if (_isRollback)
                 {
                     // Cancel makes the engine stop applying.
                     e.Result = Result.Cancel;
@@ -309,7 +309,7 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI
             // Only the last error is kept. ApplyComplete shows it.
             _ErrorHelp.IsError = true;
             _ErrorHelp.ErrorCode = e.ErrorCode;
-            _ErrorHelp.ErrorReson = e.ErrorMessage;
+            _ErrorHelp.ErrorReason = e.ErrorMessage;
         }
 
         //收到完成事件时
@@ -459,7 +459,7 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI
             box.ShowDialog();
             if (box.Result == MessageBoxResult.OK)
             {
-                _isRoback = true;
+                _isRollback = true;
                 ExitFunction();
             }
             else
