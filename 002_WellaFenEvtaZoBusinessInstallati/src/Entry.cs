@@ -28,7 +28,7 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction
             // ends Dispatcher.Run below and lets Quit be reached.
             BootstrapperDispatcher = Dispatcher.CurrentDispatcher;
 
-            if (CultureResFetcher.CurrentUiCultureLongName == "CN")
+            if (CultureResFetcher.CurrentRegionName == "CN")
             {
                 this.Engine.StringVariables["InstallLanguage"] = "CN";
             }

@@ -15,19 +15,19 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI.Reso
         /// The "EN" initializer runs before the static constructor body, which always overwrites
         /// it, so "EN" is never seen from outside.
         /// </summary>
-        public static readonly string CurrentUiCultureLongName = "EN";
+        public static readonly string CurrentRegionName = "EN";
 
         static CultureResFetcher()
         {
             // This is a region code, not a language, so only "CN" gets Chinese text. Every other
             // region, e.g. "TW", gets the English table.
-            CurrentUiCultureLongName = RegionInfo.CurrentRegion.Name;
+            CurrentRegionName = RegionInfo.CurrentRegion.Name;
             cultureStringDic = new Dictionary<string, string>();
 
             // Both branches must add the same keys, or that region shows a blank control. A
             // duplicate key makes Add throw inside the static constructor, and every later access
             // to the class then fails with TypeInitializationException.
-            switch (CurrentUiCultureLongName)
+            switch (CurrentRegionName)
             {
                 case "CN":
                     cultureStringDic.Add("KEY_COMMON_PRODUCT_NAME", "名片全能王扫描助手");
