@@ -37,14 +37,14 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI.Comm
             InstallMainView.CurrentInstance.Visibility = System.Windows.Visibility.Visible;
 
 
-            double TaskbarHeight = SystemParameters.WorkArea.Height;
-            double TaskbarWidth = SystemParameters.WorkArea.Width;
+            double workAreaHeight = SystemParameters.WorkArea.Height;
+            double workAreaWidth = SystemParameters.WorkArea.Width;
 
             // 165 and 520 repeat this control's XAML Height and Width, so the window is centered
             // on the work area for this page's size; e.g. a 1040-wide work area gives Left 260.
             // They must change together with the XAML.
-            InstallMainView.CurrentInstance.Top = (TaskbarHeight - 165) / 2;
-            InstallMainView.CurrentInstance.Left = (TaskbarWidth - 520) / 2;
+            InstallMainView.CurrentInstance.Top = (workAreaHeight - 165) / 2;
+            InstallMainView.CurrentInstance.Left = (workAreaWidth - 520) / 2;
             // The splash screen closes only after the window is shown and placed, so something
             // stays visible throughout.
             GlobalCache.Bootstrapper.Engine.CloseSplashScreen();

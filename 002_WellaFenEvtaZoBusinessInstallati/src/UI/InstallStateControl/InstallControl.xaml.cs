@@ -77,10 +77,10 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI.Inst
 
             // The 430 and 550 must match this control's XAML size. For example, a 1040x1920 work
             // area puts the window at Top 305, Left 685.
-            double x1 = SystemParameters.WorkArea.Height;
-            double x2 = SystemParameters.WorkArea.Width;
-            InstallMainView.CurrentInstance.Top = (x1 - 430) / 2;
-            InstallMainView.CurrentInstance.Left = (x2 - 550) / 2;
+            double workAreaHeight = SystemParameters.WorkArea.Height;
+            double workAreaWidth = SystemParameters.WorkArea.Width;
+            InstallMainView.CurrentInstance.Top = (workAreaHeight - 430) / 2;
+            InstallMainView.CurrentInstance.Left = (workAreaWidth - 550) / 2;
 
             // The splash closes only after the main window is visible and centered.
             Manage.GlobalCache.Bootstrapper.Engine.CloseSplashScreen();
