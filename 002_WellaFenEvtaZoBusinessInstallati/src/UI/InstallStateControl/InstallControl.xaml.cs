@@ -65,7 +65,7 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI.Inst
 
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
-            xlblTopBar.Content = UI.Resources.Strings.CultureResFetcher.GetUiString("KEY_COMMON_INTRODUCTION"); ;
+            xlblTopBar.Content = UI.Resources.Strings.CultureResFetcher.GetUiString("KEY_COMMON_INTRODUCTION");
             xbtnModify.Content = UI.Resources.Strings.CultureResFetcher.GetUiString("KEY_INSTALL_CHANGE_INSTALL_LOCATION");
             CBoxIsAgreedTextBlock.Text = UI.Resources.Strings.CultureResFetcher.GetUiString("KEY_INSTALL_AGREE_PRIVACY");
             CBoxPrivacyTextBlock.Text = UI.Resources.Strings.CultureResFetcher.GetUiString("KEY_PRIVACY");
