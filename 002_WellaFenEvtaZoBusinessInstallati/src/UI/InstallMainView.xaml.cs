@@ -120,7 +120,7 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI
                 _ErrorHelp.ErrorCode = e.Status;
             }
             Dispatcher.Invoke(
-              (Action)(() =>
+              () =>
                {
                    // A confirmation still open is dismissed, since the operation has already
                    // ended.
@@ -171,7 +171,6 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI
                        }
                    }
                }
-              )
             );
         }
 
@@ -207,7 +206,7 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI
         {
             if (_isInstallState)
             {
-                Dispatcher.Invoke((Action)(() =>
+                Dispatcher.Invoke(() =>
                 {
                     //Update Entrance UI
                     if (IsUpdate)
@@ -232,11 +231,11 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI
 
                     //加载FilePath地址(默认地址)
                     InstallView.DefaultFilePath = GlobalCache.Bootstrapper.Engine.FormatString(GlobalCache.Bootstrapper.Engine.StringVariables["InstallFolder"]);
-                }));
+                });
             }
             else
             {
-                Dispatcher.Invoke((Action)(() =>
+                Dispatcher.Invoke(() =>
                 {
                     if (UnInstallView == null)
                     {
@@ -245,7 +244,7 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI
 
                     xgdFrame.Children.Clear();
                     xgdFrame.Children.Add(UnInstallView);
-                }));
+                });
             }
         }
 
