@@ -51,7 +51,7 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI
         private ErrorControl ErrorView;
         private UnInstallControl UnInstallView;
         private UpdatePageControl UpdateView;
-        private readonly ErrorRecord _ErrorHelp = new ErrorRecord();
+        private readonly ErrorRecord _errorRecord = new ErrorRecord();
         /// <summary>
         /// Stays true until detection finds the main connector MSI present. It picks the install or
         /// uninstall pages and texts.
@@ -114,10 +114,10 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI
             _isProcessFinish = true;
             // A failed apply that raised no Error event, such as a cancelled elevation, is
             // recorded with its status, so it is not taken for success.
-            if (!_ErrorHelp.IsError && e.Status < 0)
+            if (!_errorRecord.IsError && e.Status < 0)
             {
-                _ErrorHelp.IsError = true;
-                _ErrorHelp.ErrorCode = e.Status;
+                _errorRecord.IsError = true;
+                _errorRecord.ErrorCode = e.Status;
             }
             Dispatcher.Invoke(
               () =>
@@ -131,15 +131,15 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI
 
                    // Any error recorded by Bootstrapper_Error or a failed apply status wins over the
                    // success page.
-                   if (_ErrorHelp.IsError)
+                   if (_errorRecord.IsError)
                    {
                        if (ErrorView == null)
                        {
                            ErrorView = new ErrorControl();
                        }
 
-                       ErrorView.xlblErrorCode.Content = _ErrorHelp.ErrorCode.ToString(CultureInfo.InvariantCulture);
-                       ErrorView.xlblErrorMessage.Text = _ErrorHelp.ErrorReason;
+                       ErrorView.xlblErrorCode.Content = _errorRecord.ErrorCode.ToString(CultureInfo.InvariantCulture);
+                       ErrorView.xlblErrorMessage.Text = _errorRecord.ErrorReason;
 
                        xgdFrame.Children.Clear();
                        xgdFrame.Children.Add(ErrorView);
@@ -280,7 +280,7 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI
 
             // Log and scanner settings are cleared only after an error-free, finished uninstall.
             // IsUpdate is read again here, after the uninstall has run.
-            if (_isProcessFinish && (IsUpdate.Equals(false) && _isInstallState.Equals(false) && _ErrorHelp.IsError.Equals(false)) && Directory.Exists(GlobalCache.LogDirectory))
+            if (_isProcessFinish && (IsUpdate.Equals(false) && _isInstallState.Equals(false) && _errorRecord.IsError.Equals(false)) && Directory.Exists(GlobalCache.LogDirectory))
             {
                 //删除卸载日志文件
                 var di = new DirectoryInfo(GlobalCache.LogDirectory);
@@ -306,9 +306,9 @@ namespace WellaFen.EvtaZo.Business.Installation.CustomBootstrapperAction.UI
         private void Bootstrapper_Error(object sender, Microsoft.Tools.WindowsInstallerXml.Bootstrapper.ErrorEventArgs e)
         {
             // Only the last error is kept. ApplyComplete shows it.
-            _ErrorHelp.IsError = true;
-            _ErrorHelp.ErrorCode = e.ErrorCode;
-            _ErrorHelp.ErrorReason = e.ErrorMessage;
+            _errorRecord.IsError = true;
+            _errorRecord.ErrorCode = e.ErrorCode;
+            _errorRecord.ErrorReason = e.ErrorMessage;
         }
 
         //收到完成事件时
