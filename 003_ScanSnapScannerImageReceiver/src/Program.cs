@@ -6,7 +6,9 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 
-namespace ScanSnapScannerImageReceiver {	partial class Program {		private static void Main(String[] args) {
+namespace ScanSnapScannerImageReceiver {
+	partial class Program {
+		private static void Main(String[] args) {
 			try {
 				byte[] path = Encoding.UTF8.GetBytes(args[0]);
 				byte[] length = BitConverter.GetBytes(path.Length);
