@@ -44,14 +44,14 @@ namespace WellaFen.EvtaZo.Business.MainApplication
         private static bool _isMandatoryUpdate = false;
 
         [System.Runtime.InteropServices.DllImport("kernel32.dll", EntryPoint = "GlobalMemoryStatus")]
-        private static extern void GlobalMemoryStatus(ref MEMORYSTATUS1 lpBuffer);
+        private static extern void GlobalMemoryStatus(ref MEMORYSTATUS lpBuffer);
 
         /// <summary>
         /// Field order and types must mirror the native structure that GlobalMemoryStatus fills
         /// through ref; reordering them changes the values read back. The sizes are SIZE_T, as wide
         /// as a pointer.
         /// </summary>
-        public struct MEMORYSTATUS1
+        public struct MEMORYSTATUS
         {
             /// <summary>
             /// 实例大小 
@@ -114,11 +114,11 @@ namespace WellaFen.EvtaZo.Business.MainApplication
             foreach (ManagementBaseObject mo in moc)
                 mb = (long.Parse(mo["TotalPhysicalMemory"].ToString()) / 1024 / 1024);
 
-            MEMORYSTATUS1 memoryStatus = new MEMORYSTATUS1();
+            MEMORYSTATUS memoryStatus = new MEMORYSTATUS();
             GlobalMemoryStatus(ref memoryStatus);
             // dwAvailPhys is in bytes and is converted to MB the same way.
-            var ssss = ((memoryStatus.dwAvailPhys.ToUInt64() / 1024) / 1024);
-            Logger.WriteInfo("System", "Available Memory: " + ssss + " MB");
+            var availableMemory = ((memoryStatus.dwAvailPhys.ToUInt64() / 1024) / 1024);
+            Logger.WriteInfo("System", "Available Memory: " + availableMemory + " MB");
             Logger.WriteInfo("System", "total Memory: " + mb + " MB");
             
             StatisticDataSender.SendStatisticDataToTs();
@@ -164,7 +164,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication
             // database.
             if (new SystemDbHelper().Get<ProxyConfiguration>("select * from ProxyConfiguration").Count == 0)
             {
-                new SystemDbHelper().AddOrUpdate(new ProxyConfiguration() { Id = 0, ProxyType = 0 });
+                new SystemDbHelper().AddOrUpdate(new ProxyConfiguration() { Id = 0, ProxyType = (int)ProxyType.IE });
             }
 
             ProxyConfiguration proxyConfiguration = new SystemDbHelper().Get<ProxyConfiguration>("select * from ProxyConfiguration")[0];
@@ -192,7 +192,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication
                 {
                     if (string.IsNullOrEmpty(GlobalCache.ProxyConfiguration.HttpAddress) || GlobalCache.ProxyConfiguration.HttpPort == 0)
                     {
-                        GlobalCache.ProxyConfiguration.ProxyType = proxyConfiguration.ProxyType = 0;
+                        GlobalCache.ProxyConfiguration.ProxyType = proxyConfiguration.ProxyType = (int)ProxyType.IE;
                         new SystemDbHelper().AddOrUpdate(proxyConfiguration);
                     }
                 }
@@ -200,7 +200,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication
                 {
                     if (string.IsNullOrEmpty(GlobalCache.ProxyConfiguration.SocksAddress) || GlobalCache.ProxyConfiguration.SocksPort == 0)
                     {
-                        GlobalCache.ProxyConfiguration.ProxyType = proxyConfiguration.ProxyType = 0;
+                        GlobalCache.ProxyConfiguration.ProxyType = proxyConfiguration.ProxyType = (int)ProxyType.IE;
                         new SystemDbHelper().AddOrUpdate(proxyConfiguration);
                     }
                 }
@@ -235,7 +235,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication
                 // Any failure in decryption or setup switches to IE mode and stores type 0.
                 Logger.WriteException(null, "ProxyIssue", ex);
                 WellaFen.Tianshu.ProxySettings.Mode = (ProxySettings.ProxyMode)(int)ProxyType.IE;
-                GlobalCache.ProxyConfiguration.ProxyType = proxyConfiguration.ProxyType = 0;
+                GlobalCache.ProxyConfiguration.ProxyType = proxyConfiguration.ProxyType = (int)ProxyType.IE;
                 new SystemDbHelper().AddOrUpdate(proxyConfiguration);
             }
 
@@ -248,7 +248,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication
 
             // Runs before ContinueUpload so that accounts with nothing pending, and their images,
             // are gone before uploads resume.
-            ClearOldData2();
+            ClearUploadedAccounts();
 
             ContinueUpload();
 
@@ -291,39 +291,39 @@ namespace WellaFen.EvtaZo.Business.MainApplication
         }
 
         /// <summary>
-        /// Clears the old data2.已经删除的账号所持有的数据被清除
+        /// Clears the data of every account that has no card waiting for upload.已经删除的账号所持有的数据被清除
         /// </summary>
-        private static void ClearOldData2()
+        private static void ClearUploadedAccounts()
         {
             try
             {
                 UserDbHelper userDbHelper = new UserDbHelper();
-                List<MobileUser> mobileUserIds = userDbHelper.Get<MobileUser>("select * from mobileuser");
-                foreach (var mobileUserId in mobileUserIds)
+                List<MobileUser> mobileUsers = userDbHelper.Get<MobileUser>("select * from mobileuser");
+                foreach (var mobileUser in mobileUsers)
                 {
                     // An account is removed only when none of its rows still waits for upload
                     // (upload = 0). Its uploaded rows and their image files go with it.
-                    if (userDbHelper.GetCount(string.Format("select count(id) from imagetagversion where upload = 0 and mobileuserid={0}", mobileUserId.Id)) == 0)
+                    if (userDbHelper.GetCount(string.Format("select count(id) from imagetagversion where upload = 0 and mobileuserid={0}", mobileUser.Id)) == 0)
                     {
                         if(Directory.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EvtaZoConnectorforScanners/Images")))
                         {
                             // Image files are deleted before the rows that hold their paths.
                             // FileInfo.Delete does nothing for a missing file. Any exception ends
                             // the whole pass, and the remaining accounts wait for the next run.
-                            List<ImageTagVersion> fileNames = userDbHelper.Get<ImageTagVersion>(string.Format("select frontimagepath, backimagepath from imagetagversion where mobileuserid={0}", mobileUserId.Id));
-                            foreach (var fileName in fileNames)
+                            List<ImageTagVersion> imageTagVersions = userDbHelper.Get<ImageTagVersion>(string.Format("select frontimagepath, backimagepath from imagetagversion where mobileuserid={0}", mobileUser.Id));
+                            foreach (var imageTagVersion in imageTagVersions)
                             {
-                                FileInfo filein = new FileInfo(fileName.FrontImagePath);
-                                FileInfo fileba = new FileInfo(fileName.BackImagePath);
-                                filein.Delete();
-                                fileba.Delete();
+                                FileInfo frontImageFile = new FileInfo(imageTagVersion.FrontImagePath);
+                                FileInfo backImageFile = new FileInfo(imageTagVersion.BackImagePath);
+                                frontImageFile.Delete();
+                                backImageFile.Delete();
                             }
                         }
                         // Rows are deleted whether or not the Images folder exists; without that
                         // folder the image files stay on disk.
-                        userDbHelper.ExecuteSql(string.Format("delete from imagetagversion where mobileuserid={0}", mobileUserId.Id));
-                        userDbHelper.ExecuteSql(string.Format("delete from mobileuser where id={0}",mobileUserId.Id));
-                        userDbHelper.ExecuteSql(string.Format("delete from mobileusersession where mobileuserid={0}",mobileUserId.Id));
+                        userDbHelper.ExecuteSql(string.Format("delete from imagetagversion where mobileuserid={0}", mobileUser.Id));
+                        userDbHelper.ExecuteSql(string.Format("delete from mobileuser where id={0}",mobileUser.Id));
+                        userDbHelper.ExecuteSql(string.Format("delete from mobileusersession where mobileuserid={0}",mobileUser.Id));
                     }
                 }
             }
@@ -345,7 +345,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication
         {
             // A new Thread is a foreground thread by default, so the process stays alive until
             // this cleanup finishes.
-            Thread clearThread = new Thread(ClearOldData2);
+            Thread clearThread = new Thread(ClearUploadedAccounts);
             clearThread.Start();
             UsbDeviceDetecter.StopWatch();
             ScanSnapHomeAdapter.Inst.Stop();

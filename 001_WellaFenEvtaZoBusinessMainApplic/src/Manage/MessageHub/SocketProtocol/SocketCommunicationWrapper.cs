@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using WellaFen.EvtaZo.Business.MainApplication.Common;
+using WellaFen.EvtaZo.Business.MainApplication.Common.Entity;
 using Starksoft.Aspen.Proxy;
 
 namespace WellaFen.EvtaZo.Business.MainApplication.Manage.MessageHub.SocketProtocol
@@ -145,7 +146,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.MessageHub.SocketProto
                 try
                 {
                     var socketConnection = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                    if (GlobalCache.ProxyConfiguration.ProxyType == 1)
+                    if (GlobalCache.ProxyConfiguration.ProxyType == (int)ProxyType.HttpOrHttps)
                     {
                         //http代理
                         try
@@ -175,7 +176,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.MessageHub.SocketProto
                     }
                     else //代理
                     {
-                        if (GlobalCache.ProxyConfiguration.ProxyType == 2)
+                        if (GlobalCache.ProxyConfiguration.ProxyType == (int)ProxyType.Socks)
                         {
                             //Socks5代理
                             try
