@@ -36,9 +36,9 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Common
         }
         public static byte[] EncryptBytes(byte[] bytes, string passPhrase)
         {
-            RijndaelManaged DES = new RijndaelManaged();
-            DES.Mode = CipherMode.CBC;
-            byte[] key_byte = new byte[16];
+            RijndaelManaged rijndael = new RijndaelManaged();
+            rijndael.Mode = CipherMode.CBC;
+            byte[] iv_byte = new byte[16];
             byte[] key_pass = new byte[32];
             byte[] key_pass_source = Encoding.UTF8.GetBytes(passPhrase);
             for (int i = 0; (i < key_pass_source.Length || i < 32); i++)
@@ -57,9 +57,9 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Common
                 }
             }
 
-            ICryptoTransform desencrypt = DES.CreateEncryptor(key_pass, key_byte);
+            ICryptoTransform encryptor = rijndael.CreateEncryptor(key_pass, iv_byte);
             MemoryStream mStreamEncode = new MemoryStream();
-            CryptoStream csEncode = new CryptoStream(mStreamEncode, desencrypt, CryptoStreamMode.Write);
+            CryptoStream csEncode = new CryptoStream(mStreamEncode, encryptor, CryptoStreamMode.Write);
 
             csEncode.Write(bytes, 0, bytes.Length);
             csEncode.FlushFinalBlock();
@@ -126,9 +126,9 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Common
                     len_byte[i - bytes.Length + 4] = bytes[i];
                 }
             }
-            RijndaelManaged DES = new RijndaelManaged();
-            DES.Mode = CipherMode.CBC;
-            byte[] key_byte = new byte[16];
+            RijndaelManaged rijndael = new RijndaelManaged();
+            rijndael.Mode = CipherMode.CBC;
+            byte[] iv_byte = new byte[16];
             byte[] key_pass = new byte[32];
             byte[] key_pass_source = Encoding.UTF8.GetBytes(passPhrase);
             for (int i = 0; (i < key_pass_source.Length || i < 32); i++)
@@ -146,9 +146,9 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Common
                     key_pass[i] = 0;
                 }
             }
-            ICryptoTransform desdecrypt = DES.CreateDecryptor(key_pass, key_byte);
+            ICryptoTransform decryptor = rijndael.CreateDecryptor(key_pass, iv_byte);
             MemoryStream mStreamDecode = new MemoryStream(new_bytes);
-            CryptoStream csDecode = new CryptoStream(mStreamDecode, desdecrypt, CryptoStreamMode.Read);
+            CryptoStream csDecode = new CryptoStream(mStreamDecode, decryptor, CryptoStreamMode.Read);
 
             int len = 0;
             for (int i = 0; i < 4; i++)

@@ -173,9 +173,9 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.QrCode
 
             var qrEncoder = new QrEncoder(ErrorCorrectionLevel.Q);
             var qrCode = qrEncoder.Encode(qrCodeString);
-            var decodeStream = new GraphicsRenderer(new FixedModuleSize(3, QuietZoneModules.Zero), Brushes.Black, Brushes.White);
+            var renderer = new GraphicsRenderer(new FixedModuleSize(3, QuietZoneModules.Zero), Brushes.Black, Brushes.White);
             var stream = new MemoryStream();
-            decodeStream.WriteToStream(qrCode.Matrix, System.Drawing.Imaging.ImageFormat.Jpeg, stream);
+            renderer.WriteToStream(qrCode.Matrix, System.Drawing.Imaging.ImageFormat.Jpeg, stream);
             // WriteToStream leaves the position at the end; rewind so BitmapImage reads the image
             // from the start.
             stream.Seek(0, SeekOrigin.Begin);

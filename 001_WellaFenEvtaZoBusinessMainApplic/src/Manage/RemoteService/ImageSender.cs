@@ -69,7 +69,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.RemoteService
                     if (_isPause) _pauseResumeSignal.WaitOne();
 
                     ImageTagVersion sendImage;
-                    MobileUser mobileUserId;
+                    MobileUser mobileUser;
                     bool hasBatchHead;
                     var vcfId = "";
 
@@ -78,7 +78,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.RemoteService
                     {
                         // This is also true for an empty list, which goes back to waiting.
                         if (_imageList.All(i => i.Upload == 1)) break;
-                        mobileUserId = User;
+                        mobileUser = User;
                         sendImage = _imageList.First(i => i.Upload != 1);
                         // True only while nothing in the list is uploaded yet, i.e. the first
                         // image of the batch. It triggers the start notification below.
@@ -112,11 +112,11 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.RemoteService
                     {
                         // Files are stored encrypted, and the image id is passed as the key
                         // argument.
-                        var frontImageStream = DataEncryptUtility.DecryptBytes(File.ReadAllBytes(sendImage.FrontImagePath), sendImage.Id);
-                        var backImageStream = string.IsNullOrEmpty(sendImage.BackImagePath) ? null : DataEncryptUtility.DecryptBytes(File.ReadAllBytes(sendImage.BackImagePath), sendImage.Id);
+                        var decryptedFrontImage = DataEncryptUtility.DecryptBytes(File.ReadAllBytes(sendImage.FrontImagePath), sendImage.Id);
+                        var decryptedBackImage = string.IsNullOrEmpty(sendImage.BackImagePath) ? null : DataEncryptUtility.DecryptBytes(File.ReadAllBytes(sendImage.BackImagePath), sendImage.Id);
 
-                        frontImageBytes = GetResizedImageBytes(frontImageStream);
-                        backImageBytes = backImageStream == null ? null : GetResizedImageBytes(backImageStream);
+                        frontImageBytes = GetResizedImageBytes(decryptedFrontImage);
+                        backImageBytes = decryptedBackImage == null ? null : GetResizedImageBytes(decryptedBackImage);
                     }
                     catch (Exception e)
                     {
@@ -164,7 +164,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.RemoteService
                         try
                         {
                             //because sometimes the mobile user was reconnected and get a new token, the token of the uploading may be updated. so here will get the latest token.
-                            var token = new UserDbHelper().Get<MobileUser>(string.Format("SELECT * FROM MOBILEUSER WHERE ID='{0}'", EscapeSql(mobileUserId.Id)))[0].Token;
+                            var token = new UserDbHelper().Get<MobileUser>(string.Format("SELECT * FROM MOBILEUSER WHERE ID='{0}'", EscapeSql(mobileUser.Id)))[0].Token;
                             // Uploads go to the session's SyncApi, which gets its product-specific
                             // path at occupy time.
                             var syncApi = new UserDbHelper().Get<MobileUserSession>(string.Format("SELECT * FROM MOBILEUSERSESSION WHERE ID='{0}'", EscapeSql(sendImage.SessionId)))[0].SyncApi;
@@ -173,13 +173,13 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.RemoteService
 
                             Logger.WriteInfo(null, string.Format("Send Image Info, frontImageBytes.Length: {0}, ", frontImageBytes.Length) + "language: " + language + ", sendImage.ScanMode: " + sendImage.ScanMode + ", sendImage.TagId" + sendImage.TagId);
 
-                            var apiScannerStatistics = new ApiBatchUploadScannerFile(token, imageBytes, frontImageBytes.Length,
+                            var apiBatchUploadScannerFile = new ApiBatchUploadScannerFile(token, imageBytes, frontImageBytes.Length,
                                 language, sendImage.ScanMode, sendImage.TagId, "EvtaZo_Image")
                             {
                                 SpecificCorpSyncApi = syncApi,
                             };
-                            apiScannerStatistics.Send();
-                            vcfId = apiScannerStatistics.VcfId;
+                            apiBatchUploadScannerFile.Send();
+                            vcfId = apiBatchUploadScannerFile.VcfId;
                         }
                         catch (Exception e)
                         {
@@ -240,7 +240,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.RemoteService
                         // integer.
                         MessageHubSuite.CurrentSuite.SendSocketAsync(new SocketMessagePackage(new ReportUploadFileResult
                         {
-                            MobileUserId = int.Parse(mobileUserId.Id),
+                            MobileUserId = int.Parse(mobileUser.Id),
                             ScanedCount = _imageList.Count,
                             UploadCount = UploadedCount,
                             ThumbnailUrl = vcfId

@@ -20,7 +20,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Common.DB.Connections
 
         protected void OpenConnection()
         {
-            if (Connection == string.Empty)
+            if (DatabaseName == string.Empty)
             {
                 throw new ArgumentNullException();
             }
@@ -33,7 +33,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Common.DB.Connections
             var connectionBuilder = new SQLiteConnectionStringBuilder
                                         {
                                             DataSource = Path.Combine(dbPath,
-                                                                      string.Format("{0}.db3", Connection))
+                                                                      string.Format("{0}.db3", DatabaseName))
                                         };
             if (SqLiteConnection != null && SqLiteConnection.State != ConnectionState.Closed)
             {
@@ -53,7 +53,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Common.DB.Connections
             SqLiteConnection.Close();
         }
 
-        protected string Connection = string.Empty;
+        protected string DatabaseName = string.Empty;
         protected Version CurrentVersion = new Version(2, 4, 3, 1);
 
         public void Dispose()

@@ -11,7 +11,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Common.DB.Connections
     {
         public SystemDbHelper()
         {
-            Connection = "CCBSSYSTEM";
+            DatabaseName = "CCBSSYSTEM";
             OpenConnection();
         }
 

@@ -12,7 +12,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Common.DB.Connections
     {
         public UserDbHelper()
         {
-            Connection = CurrentUserID;
+            DatabaseName = CurrentUserID;
             OpenConnection();
         }
 

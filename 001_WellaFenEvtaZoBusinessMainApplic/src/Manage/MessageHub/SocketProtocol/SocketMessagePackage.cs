@@ -37,13 +37,13 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.MessageHub.SocketProto
             }
             BaseSocketMessage = baseSocketMessage;
             //获取添数协议加密之后的字节流
-            var keyBytes = SocketProtocolUtil.EncryptBytesToTianShuProtocal(
+            var encryptedBytes = SocketProtocolUtil.EncryptBytesToTianShuProtocal(
                 Encoding.UTF8.GetBytes(baseSocketMessage.ToString()), "YOUR-AES-KEY-16B",
                 GlobalCache.TianShuAESInitRgbIV);
-            var pkgBytes = new byte[keyBytes.Length + 16];
+            var pkgBytes = new byte[encryptedBytes.Length + 16];
             SocketProtocolUtil.SetIntToByteArray(pkgBytes, pkgBytes.Length, 0);
             SocketProtocolUtil.SetIntToByteArray(pkgBytes, 2, 4);
-            keyBytes.CopyTo(pkgBytes, 16);
+            encryptedBytes.CopyTo(pkgBytes, 16);
             RawSocketBytes = pkgBytes;
         }
 
