@@ -1,6 +1,5 @@
 using System;
 using System.Net;
-using Exception = System.Exception;
 
 namespace WellaFen.EvtaZo.Business.MainApplication.Common
 {

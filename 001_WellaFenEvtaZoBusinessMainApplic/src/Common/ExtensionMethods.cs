@@ -12,7 +12,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Common
                 int numVisuals = VisualTreeHelper.GetChildrenCount(parent);
                 for (int i = 0; i < numVisuals; i++)
                 {
-                    var v = (DependencyObject)VisualTreeHelper.GetChild(parent, i);
+                    var v = VisualTreeHelper.GetChild(parent, i);
                     child = v as T;
                     if (child == null)
                     {

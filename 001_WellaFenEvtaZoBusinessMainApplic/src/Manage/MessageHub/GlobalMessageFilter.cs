@@ -62,7 +62,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.MessageHub
                     GlobalCache.CurrentMobileUser = new MobileUser
                     {
                         Id = umi.MobileUserId.ToString(CultureInfo.InvariantCulture),
-                        Name = string.IsNullOrEmpty(umi.MobileUserName) ? umi.Account : umi.MobileUserName.ToString(CultureInfo.InvariantCulture),
+                        Name = string.IsNullOrEmpty(umi.MobileUserName) ? umi.Account : umi.MobileUserName,
                         Email = string.IsNullOrEmpty(umi.Account) ? umi.MobileUserId.ToString(CultureInfo.InvariantCulture) : umi.Account,
                         Product = umi.Product,
                         Token = umi.Token

@@ -185,7 +185,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.Manage.ScannerCommunicate
             sigFileStream.Close();
             File.WriteAllLines(imagePath + ".dat", new[]
                                                    {
-                                                       string.Format("Scanner=ScanSnap"),
+                                                       "Scanner=ScanSnap",
                                                        "Time=" + DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss")
                                                    });
             sigFileStream = File.Create(imagePath + ".sig");
