@@ -159,8 +159,6 @@ namespace WellaFen.EvtaZo.Business.MainApplication
         }
         private void WindowBase_Loaded(object sender, RoutedEventArgs e)
         {
-            Style targetStyle = 
-            Application.Current.Resources["WindowStyle"] as Style;
             // The fourth setter of the window style must be its Template setter; reordering the
             // setters in WindowStyle breaks this cast and every FindName call below.
             Setter baseStter = (this.Style.Setters[3]) as Setter;

@@ -81,7 +81,6 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
         #region 窗体事件
         private void WindowBase_Loaded(object sender, RoutedEventArgs e)
         {
-            var ttt = (Style)Application.Current.Resources["WindowStyle"];
 
             // Relies on the fourth setter of this window's style holding the ControlTemplate.
             // Reordering the style's setters breaks the cast and every FindName below.

@@ -91,7 +91,6 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
         /// </summary>
         private void WindowBase_Loaded(object sender, RoutedEventArgs e)
         {
-            var tempRes = (Style) Application.Current.Resources["DesktopWindowStyle"];
             var st = Style.Setters[3] as Setter;
 
             myTemplate = (ControlTemplate) st.Value;

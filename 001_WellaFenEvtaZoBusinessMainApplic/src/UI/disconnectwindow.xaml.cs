@@ -78,7 +78,6 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
         /// </summary>
         private void WindowBase_Loaded(object sender, RoutedEventArgs e)
         {
-            var myWindowTemplate = (Style)Application.Current.Resources["WindowStyle"];
             // Expects the fourth setter of this window's Style to hold the ControlTemplate.
             // Reordering that style's setters breaks the cast.
             var mywindowStyleSetter = Style.Setters[3] as Setter;

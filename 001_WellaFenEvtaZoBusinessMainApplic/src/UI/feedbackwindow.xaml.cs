@@ -54,7 +54,6 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
 
         private void WindowBase_Loaded(object sender, RoutedEventArgs e)
         {
-            var myWindowTemplate = (Style)Application.Current.Resources["WindowStyle"];
             var mywindowStyleSetter = Style.Setters[3] as Setter;
             myTemplate = (ControlTemplate)mywindowStyleSetter.Value;
 
