@@ -902,12 +902,11 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
                 {
                     Logger.WriteException(null, "Can not get Name", e);
                 }
-                var account = userName;
                 GlobalCache.CurrentMobileUser = new MobileUser
                     {
                         Id = uid,
                         Name = username,
-                        Email = account,
+                        Email = userName,
                         Token = v.Token
                     };
                 // The trailing slash is cut from SApi, e.g. "…/api/" becomes "…/api". The result

@@ -239,8 +239,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
                     // instead of running on the thread that raised the notification.
                     App.DispatcherInvoke(() =>
                         {
-                            var isSuccess = ConfigScanSnap();
-                            if (isSuccess)
+                            if (ConfigScanSnap())
                             {
                                 MessageHubSuite.CurrentSuite.RaiseNotification(new NotificationMessage { NotificationType = NotificationTypes.ScannerReady });
                             }
