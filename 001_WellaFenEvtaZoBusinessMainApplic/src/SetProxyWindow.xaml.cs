@@ -166,8 +166,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication
 
             // MaxButton, TitleText, MiniButton, CloseButton and ResponseButton must exist in the
             // template, or a NullReferenceException follows. Only MaxSplitter may be missing.
-            FrameworkElement maxButtonEle = myTemplate.FindName("MaxButton", this) as FrameworkElement;
-            maxButton = maxButtonEle as Button;
+            maxButton = myTemplate.FindName("MaxButton", this) as Button;
             TextBlock title = (TextBlock)myTemplate.FindName("TitleText", this);
             title.Text = this.Title;
             maxButton.Visibility = Visibility.Collapsed;
@@ -198,8 +197,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication
             
             
            
-            FrameworkElement miniButtonEle = myTemplate.FindName("MiniButton", this) as FrameworkElement;
-            Button miniButton = miniButtonEle as Button;
+            Button miniButton = myTemplate.FindName("MiniButton", this) as Button;
             miniButton.Click += delegate(object s2, RoutedEventArgs e2)
             {
                 this.WindowState = WindowState.Minimized;
@@ -209,8 +207,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication
                 this.WindowState = (this.WindowState == WindowState.Normal) ? WindowState.Maximized : WindowState.Normal;
             };
 
-            FrameworkElement closeButtonEle = myTemplate.FindName("CloseButton", this) as FrameworkElement;
-            Button closeButton = closeButtonEle as Button;
+            Button closeButton = myTemplate.FindName("CloseButton", this) as Button;
             closeButton.Click += delegate(object s4, RoutedEventArgs e4)
             {
                 this.Close();
