@@ -37,8 +37,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI.Assets.Images
         void timer_Tick(object sender, EventArgs e)
         {
             
-            var picCount = 60;
-            picCount = picCount + _count;
+            var picCount = 60 + _count;
             string numberString = string.Empty;
             // Pads to three digits, so files are named howtoscan_00060.png through
             // howtoscan_00216.png. For example, _count 5 shows howtoscan_00065.png.

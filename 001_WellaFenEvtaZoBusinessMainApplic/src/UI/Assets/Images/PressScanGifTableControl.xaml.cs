@@ -29,8 +29,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI.Assets.Images
         DispatcherTimer timer = new DispatcherTimer();
         void timer_Tick(object sender, EventArgs e)
         {
-            var picCount = 60;
-            picCount = picCount + count;
+            var picCount = 60 + count;
             string numberString = string.Empty;
             // Three-digit padding gives names from howtoscan_00060.png to howtoscan_00216.png in
             // the PNG_HowtoScan_ts folder.
