@@ -311,7 +311,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication
             }
             if (proxyType == 1)
             {
-                if (GlobalCache.ProxyConfiguration.HttpAddress != proxyAddress.ToString())
+                if (GlobalCache.ProxyConfiguration.HttpAddress != proxyAddress)
                 {
                     GlobalCache.ProxyConfiguration.HttpAddress = proxyAddress;
                     isChanged = true;
@@ -333,13 +333,13 @@ namespace WellaFen.EvtaZo.Business.MainApplication
                 }
 
 
-                if (GlobalCache.ProxyConfiguration.HttpUserName != proxyUserName.ToString())
+                if (GlobalCache.ProxyConfiguration.HttpUserName != proxyUserName)
                 {
                     GlobalCache.ProxyConfiguration.HttpUserName = proxyUserName;
                     isChanged = true;
                 }
 
-                if (GlobalCache.ProxyConfiguration.HttpPassword != proxyPassword.ToString())
+                if (GlobalCache.ProxyConfiguration.HttpPassword != proxyPassword)
                 {
                     GlobalCache.ProxyConfiguration.HttpPassword = proxyPassword;
                     isChanged = true;
@@ -349,7 +349,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication
 
             if (proxyType == 2)
             {
-                if (GlobalCache.ProxyConfiguration.SocksAddress != proxyAddress.ToString())
+                if (GlobalCache.ProxyConfiguration.SocksAddress != proxyAddress)
                 {
                     GlobalCache.ProxyConfiguration.SocksAddress = proxyAddress;
                     isChanged = true;
@@ -367,13 +367,13 @@ namespace WellaFen.EvtaZo.Business.MainApplication
                 {
                 }
 
-                if (GlobalCache.ProxyConfiguration.SocksUserName != proxyUserName.ToString())
+                if (GlobalCache.ProxyConfiguration.SocksUserName != proxyUserName)
                 {
                     GlobalCache.ProxyConfiguration.SocksUserName = proxyUserName;
                     isChanged = true;
                 }
 
-                if (GlobalCache.ProxyConfiguration.SocksPassword != proxyPassword.ToString())
+                if (GlobalCache.ProxyConfiguration.SocksPassword != proxyPassword)
                 {
                     GlobalCache.ProxyConfiguration.SocksPassword = proxyPassword;
                     isChanged = true;

@@ -171,7 +171,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
 
             // Japanese culture hides sign-up, the account type choice and Remember password, and
             // it keeps no login history.
-            if ((GlobalCache.IsJapaneseCulture))
+            if (GlobalCache.IsJapaneseCulture)
             {
                 M_RegisterTextBlock.Visibility = Visibility.Collapsed;
                 M_RadioGrid.Visibility = Visibility.Collapsed;  
@@ -184,7 +184,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
 
             // Account login is shown if it was chosen last time. With no saved choice, Japanese
             // culture defaults to it. Calling the handler also stores "1".
-            if ((string.IsNullOrEmpty(isAccountLogin) && (GlobalCache.IsJapaneseCulture)) || isAccountLogin == "1")
+            if ((string.IsNullOrEmpty(isAccountLogin) && GlobalCache.IsJapaneseCulture) || isAccountLogin == "1")
             {
                 M_ChangeToPCLogin_OnMouseLeftButtonDown(null, null);
             }
@@ -1487,15 +1487,15 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
                         SetUIToMobileUserOccupyCondition();
 
                         M_WarningLoginGrid.Visibility = Visibility.Collapsed;
-                        M_WarningLoginTextBlock.Text = ("");
+                        M_WarningLoginTextBlock.Text = "";
 
                         // The password box is emptied after login unless Remember is checked. In
                         // Japanese culture it is always emptied.
                         if (M_RememberPasswordBox.IsChecked.HasValue)
                         {
-                            if ((GlobalCache.IsJapaneseCulture) || !M_RememberPasswordBox.IsChecked.Value)
+                            if (GlobalCache.IsJapaneseCulture || !M_RememberPasswordBox.IsChecked.Value)
                             {
-                                M_PasswordTextBox.Password = ("");
+                                M_PasswordTextBox.Password = "";
                             }
                         }
 
