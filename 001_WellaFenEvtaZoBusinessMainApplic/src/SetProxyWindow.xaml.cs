@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using WellaFen.EvtaZo.Business.MainApplication.Common;
+using WellaFen.EvtaZo.Business.MainApplication.Common.Entity;
 using WellaFen.EvtaZo.Business.MainApplication.UI.Enum;
 using WellaFen.EvtaZo.Business.MainApplication.UI;
 using WellaFen.EvtaZo.Business.MainApplication.Manage.Authority;
@@ -35,15 +36,15 @@ namespace WellaFen.EvtaZo.Business.MainApplication
             // Setting IsChecked raises that button's Checked handler, which fills and enables the
             // fields from the cache. 0 is the system proxy, 1 HTTP and 2 SOCKS. Any other stored
             // value leaves no button checked.
-            if (GlobalCache.ProxyConfiguration.ProxyType == 0)
+            if (GlobalCache.ProxyConfiguration.ProxyType == (int)ProxyType.IE)
             {
                 M_IEProxyRadioButton.IsChecked = true;
             }
-            if (GlobalCache.ProxyConfiguration.ProxyType == 1)
+            if (GlobalCache.ProxyConfiguration.ProxyType == (int)ProxyType.HttpOrHttps)
             {
                 M_HTTPProxyRadioButton.IsChecked = true;
             }
-            if (GlobalCache.ProxyConfiguration.ProxyType == 2)
+            if (GlobalCache.ProxyConfiguration.ProxyType == (int)ProxyType.Socks)
             {
                 M_SOCKSProxyRadioButton.IsChecked = true;
             }
@@ -72,7 +73,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication
         {
             // This compares against the saved type, not the previously selected button. Returning
             // to the saved type reloads its stored values, and any other type starts blank.
-            if (GlobalCache.ProxyConfiguration.ProxyType != 1)
+            if (GlobalCache.ProxyConfiguration.ProxyType != (int)ProxyType.HttpOrHttps)
             {
                 M_AddressTextBox.Text = string.Empty;
                 M_PortTextBox.Text = string.Empty;
@@ -108,7 +109,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication
 
         private void M_SOCKSProxyRadioButton_OnChecked(object sender, RoutedEventArgs e)
         {
-            if (GlobalCache.ProxyConfiguration.ProxyType != 2)
+            if (GlobalCache.ProxyConfiguration.ProxyType != (int)ProxyType.Socks)
             {
                 M_AddressTextBox.Text = string.Empty;
                 M_PortTextBox.Text = string.Empty;
@@ -272,21 +273,21 @@ namespace WellaFen.EvtaZo.Business.MainApplication
             // The dialog falls back to the system proxy (0) unless HTTP or SOCKS is selected with
             // both address and port filled in. This check uses the untrimmed text, and trimming
             // happens below.
-            int proxyType = 0;
+            int proxyType = (int)ProxyType.IE;
 
             if (M_IEProxyRadioButton.IsChecked == true)
             {
-                proxyType = 0;
+                proxyType = (int)ProxyType.IE;
             }
 
             if (M_HTTPProxyRadioButton.IsChecked == true && M_AddressTextBox.Text != string.Empty && M_PortTextBox.Text != string.Empty)
             {
-                proxyType = 1;
+                proxyType = (int)ProxyType.HttpOrHttps;
             }
 
             if (M_SOCKSProxyRadioButton.IsChecked == true && M_AddressTextBox.Text != string.Empty && M_PortTextBox.Text != string.Empty)
             {
-                proxyType = 2;
+                proxyType = (int)ProxyType.Socks;
             }
 
             string proxyAddress = M_AddressTextBox.Text.Trim();
@@ -309,7 +310,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication
                 GlobalCache.ProxyConfiguration.ProxyType = proxyType;
                 isChanged = true;
             }
-            if (proxyType == 1)
+            if (proxyType == (int)ProxyType.HttpOrHttps)
             {
                 if (GlobalCache.ProxyConfiguration.HttpAddress != proxyAddress)
                 {
@@ -347,7 +348,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication
 
             }
 
-            if (proxyType == 2)
+            if (proxyType == (int)ProxyType.Socks)
             {
                 if (GlobalCache.ProxyConfiguration.SocksAddress != proxyAddress)
                 {
