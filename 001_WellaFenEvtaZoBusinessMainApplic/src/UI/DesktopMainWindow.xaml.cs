@@ -1285,12 +1285,12 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
         {
             var loginUser = _sortedUserList.FirstOrDefault(u => u.Id == uid);
 
-            bool flag = (_usernameCollection.Count) >= MaxListCount;
+            bool isListFull = _usernameCollection.Count >= MaxListCount;
             // Unknown account: when the list is full, the bottom name is dropped and the oldest
             // shown record is hidden, so the new name fits at the top.
             if (loginUser == null)
             {
-                if (flag)
+                if (isListFull)
                 {
                     Dispatcher.Invoke(DispatcherPriority.Normal, new Action(
                         () =>
