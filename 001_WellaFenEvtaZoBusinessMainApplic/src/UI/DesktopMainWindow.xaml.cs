@@ -865,7 +865,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
                 var v = new WellaFen.Tianshu.WebService.ApiLogin(userName.Trim(), uid, type, password.Trim(), "PC", Guid.NewGuid().ToString(),
                                      "CCScanner");
                 v.Send();
-                var username = userName;
+                var displayName = userName;
                 UpdateApiUrls(v.UserInfo.Api);
                 try
                 {
@@ -891,11 +891,11 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
                     }
                     if (!string.IsNullOrEmpty(name))
                     {
-                        username = name;
+                        displayName = name;
                     }
                     else if (!string.IsNullOrEmpty(email))
                     {
-                        username = email;
+                        displayName = email;
                     }
                 }
                 catch (Exception e)
@@ -905,7 +905,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
                 GlobalCache.CurrentMobileUser = new MobileUser
                     {
                         Id = uid,
-                        Name = username,
+                        Name = displayName,
                         Email = userName,
                         Token = v.Token
                     };
@@ -921,7 +921,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
                         Account = userName,
                         Product = "EvtaZo",
                         MobileUserId = int.Parse(uid),
-                        MobileUserName = username,
+                        MobileUserName = displayName,
                         SyncApi = sApi,
                         Token = v.Token,
                         TagApi = sApi
