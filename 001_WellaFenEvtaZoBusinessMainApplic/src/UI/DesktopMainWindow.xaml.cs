@@ -402,7 +402,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
         /// </summary>
         private static void InitNetwork()
         {
-            var t = new Thread(() =>
+            var socketThread = new Thread(() =>
                 {
                     var count = 0;
                     while (true)
@@ -469,11 +469,11 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
                                              : "Set Api Environment, Ip:{0},Port:{1}", SocketCommunicationWrapper.ServiceIp,
                                          SocketCommunicationWrapper.ServicePort));
                 }) {IsBackground = true};
-            t.Start();
+            socketThread.Start();
 
             // Ping loop every 3 s. Only an exception from Send marks the network as down. A reply
             // with any other status changes nothing.
-            var t1 = new Thread(() =>
+            var pingThread = new Thread(() =>
             {
                 while(true)
                 { 
@@ -514,7 +514,7 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
                     }
                 }
             }) {IsBackground = true};
-            t1.Start();
+            pingThread.Start();
 
             ScanSnapHomeAdapter.Inst.Start();
         }
