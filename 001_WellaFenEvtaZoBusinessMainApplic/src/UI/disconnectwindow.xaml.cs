@@ -136,12 +136,12 @@ namespace WellaFen.EvtaZo.Business.MainApplication.UI
         /// </summary>
         private void M_CloseButton_OnClick(object sender, RoutedEventArgs e)
         {
-            var logMsg = new NotificationMessage
+            var releaseMessage = new NotificationMessage
             {
                 NotificationType = NotificationTypes.MobileUserReleaseOccupy,
             };
             // Raised before Close, so subscribers run while the dialog is still open.
-            MessageHubSuite.CurrentSuite.RaiseNotification(logMsg);
+            MessageHubSuite.CurrentSuite.RaiseNotification(releaseMessage);
             Logger.WriteInfo(null, "Disconnect");
             Close();
         }
