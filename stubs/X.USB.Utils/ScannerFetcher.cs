@@ -1,5 +1,5 @@
 // Stand-in for X.USB.Utils, the library that lists the ScanSnap scanners plugged in over USB.
-// Only what the desktop app (001, UI/WalkThroughWindow.xaml.cs ConfigScanSnap) calls: GetScanSnapUsbIds().
+// Only what the desktop app (001: UI/WalkThroughWindow.xaml.cs ConfigScanSnap, Manage/ScannerCommunicate/UsbDeviceDetecter.cs) calls: GetScanSnapUsbIds().
 // Here the plugged-in scanner is the one of the ScanSnap Home stand-in (stubs/ScanSnapHome), which keeps its
 // state in the registry: HKLM\SOFTWARE\Wow6432Node\PFU\ScanSnap Software\ScanSnap Home, values Connected
 // (DWORD 1 while the scanner is plugged in) and ScannerId (the device id).
